@@ -1,0 +1,23 @@
+using XRes.Standard;
+
+namespace TokenLib
+{
+    /// <summary>
+    /// Each call makes a new ResManager; it keeps no state, so a fresh one per call behaves the
+    /// same.
+    /// </summary>
+    public class XResourcesManager
+    {
+        public string readFile(string relativePath)
+        {
+            ResManager resManager = new ResManager();
+            return resManager.readFile(relativePath);
+        }
+
+        public string readSetting(string setting)
+        {
+            ResManager resManager = new ResManager();
+            return resManager.readSetting(setting);
+        }
+    }
+}

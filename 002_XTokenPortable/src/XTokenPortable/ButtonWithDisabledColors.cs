@@ -1,0 +1,8 @@
+namespace XTokenPortable
+{
+  using Xamarin.Forms;
+
+  public class ButtonWithDisabledColors : Button
+	{
+	}
+}

@@ -1,0 +1,19 @@
+using System;
+using TokenLib;
+using TokenLib.Standard;
+
+
+namespace XTokenPortable
+{
+    public class DateTimeFormatter
+    {
+        public static string LocalDateTimeFromTimestamp(DateTimeOffset timeStamp)
+        {
+            // Converts to Unix time, then the platform formats it as a local date.
+            long timestampNew = TimeUtils.ConvertDateTimeToUnixTime(timeStamp);
+
+            return PlatformTools.Get().GetFormattedDateTime(timestampNew);
+        }
+
+    }
+}
