@@ -25,7 +25,7 @@ namespace TokenLib
         string GetAutoActivationUrlOrNull();
         string GetCurrentOsLanguage();
         string GetFormattedDateTime(long timeInEpoch);
-        void ShowToast(string text, bool durationLong, bool showIniOS = false);
+        void ShowToast(string text, bool durationLong = false, bool showIniOS = false);
         /// <summary>
         /// Returns the IStorageProviderSource type that XStorageProvider.source expects.
         /// </summary>

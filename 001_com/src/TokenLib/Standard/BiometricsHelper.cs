@@ -18,7 +18,9 @@ namespace TokenLib.Standard
         CancelByUser = 2,
         AuthFailed = 3,
         BiometryLocked = 4,
-        InvalidAppState = 5
+        InvalidAppState = 5,
+        Error = 6,
+        Fallback = 7
     }
 
     public enum DeviceAuthType

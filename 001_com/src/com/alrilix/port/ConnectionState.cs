@@ -8,7 +8,7 @@ namespace com.alrilix.port
 		private bool? connected;
 		private bool? loginRequired;
 
-		public ConnectionState(bool? connected, bool? loginRequired)
+		public ConnectionState(bool? connected, bool? loginRequired = null)
 		{
 			this.connected = connected;
 			this.loginRequired = loginRequired;

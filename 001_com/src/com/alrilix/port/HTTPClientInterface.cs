@@ -1,4 +1,3 @@
-using com.alrilix.tokenlib.security;
 
 namespace com.alrilix.port
 {

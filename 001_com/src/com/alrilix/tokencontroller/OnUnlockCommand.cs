@@ -13,6 +13,13 @@ namespace com.alrilix.tokencontroller
 
         RemovePin = 5,
         AddToken = 6,
-        RemoveToken = 7
+        RemoveToken = 7,
+        ApprovePushAuth = 8,
+        Nothing = 9,
+        CheckCredentialsWithBiometrics = 10,
+        ImportSecret = 11,
+        AllowBeginExport = 12,
+        AllowBeginDataMigration = 13,
+        AllowRequestExportSecret = 14
     }
 }

@@ -267,7 +267,7 @@ namespace com.alrilix.tokencontroller
 				// osLanguage holds the OS languages separated by semicolons. "en_gb" is returned
 				// when translations are not loaded or none match.
 				List<string> osLanguages = osLanguage.Split(';').ToList();
-				List<string> currentLanguages = Translation.listTranslationCodes();
+				List<string> currentLanguages = Translation.listTranslationCodes().ToList();
 
 				string language = LanguageSelection.GetSortedAvailableLanguages(osLanguages, currentLanguages)
 					.Select(x => x.AvailableLanguage).FirstOrDefault();
@@ -1088,12 +1088,12 @@ namespace com.alrilix.tokencontroller
 			checkPtaCapability = true;
 		}
 
-		public void showNotification(string message, string title, int nextCommandType)
+		public void showNotification(string message, string title, int nextCommandType = -1)
 		{
 			view.showNotification(message, title, nextCommandType);
 		}
 		
-		public void showError(string msg, string context, int nextCommandType)
+		public void showError(string msg, string context, int nextCommandType = -1)
 		{
 			view.showError(msg, context, nextCommandType);
 		}

@@ -5,7 +5,6 @@ using com.alrilix.tokenlib.commands.json;
 using com.alrilix.tokenlib.config;
 using com.alrilix.tokenlib.storage;
 using com.alrilix.tokenlib.utils;
-using com.alrilix.tokenlib.@internal;
 using com.alrilix.port;
 using TokenLib.Standard;
 using TokenLib;

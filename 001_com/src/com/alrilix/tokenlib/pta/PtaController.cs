@@ -5,7 +5,6 @@ using com.alrilix.tokenlib.pta.signing;
 using com.alrilix.tokenlib.storage;
 using com.alrilix.tokenlib.utils;
 using com.alrilix.port;
-using com.alrilix.port.log;
 using com.alrilix.tokencontroller;
 
 namespace com.alrilix.tokenlib.pta

@@ -3,7 +3,6 @@ using System.Linq;
 using com.alrilix.port;
 using com.alrilix.tokenlib.commands.json;
 using com.alrilix.tokenlib.storage;
-using com.alrilix.port.log;
 using com.alrilix.tokencontroller;
 
 namespace com.alrilix.tokenlib.pta

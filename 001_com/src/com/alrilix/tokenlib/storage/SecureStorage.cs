@@ -335,7 +335,7 @@ namespace com.alrilix.tokenlib.storage
 						byte[] encrypted = CipherTextStealingWrapper.encrypt(value_sink.lookAtData(), engine);
 						provider.setValue(tokenId, StorageKeys.TOKEN_SHARED_SECRET, encrypted);
 					}
-					catch (CryptoException e)
+					catch (crypto.CryptoException e)
 					{
 						throw new StorageException(e);
 					}
@@ -370,7 +370,7 @@ namespace com.alrilix.tokenlib.storage
 						StorageKeys.TOKEN_SHARED_SECRET), engine);
 					return SecureBuffer.startManaging(decrypted);
 				}
-				catch (CryptoException e)
+				catch (crypto.CryptoException e)
 				{
 					throw new StorageException(e);
 				}
@@ -400,7 +400,7 @@ namespace com.alrilix.tokenlib.storage
 						StorageKeys.TOKEN_PTA_PRIVATE_KEY), engine);
 					return SecureBuffer.startManaging(decrypted);
 				}
-				catch (CryptoException e)
+				catch (crypto.CryptoException e)
 				{
 					throw new StorageException(e);
 				}
@@ -429,7 +429,7 @@ namespace com.alrilix.tokenlib.storage
 						byte[] encrypted = CipherTextStealingWrapper.encrypt(value_sink.lookAtData(), engine);
 						provider.setValue(tokenId, StorageKeys.TOKEN_PTA_PRIVATE_KEY, encrypted);
 					}
-					catch (CryptoException e)
+					catch (crypto.CryptoException e)
 					{
 						throw new StorageException(e);
 					}

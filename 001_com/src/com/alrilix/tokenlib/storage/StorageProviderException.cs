@@ -20,5 +20,12 @@ namespace com.alrilix.tokenlib.storage
 			: base(cause)
 		{
 		}
+		/// <summary>
+		/// The code goes in front of the message. For example, 5 and "x" give "errorCode:5, x".
+		/// </summary>
+		public StorageProviderException(string msg, int errorCode)
+			: base("errorCode:" + errorCode + ", " + msg)
+		{
+		}
 	}
 }

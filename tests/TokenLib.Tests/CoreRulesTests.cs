@@ -1,0 +1,72 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using com.alrilix.tokenlib.commands.json;
+using com.alrilix.tokenlib.config;
+using com.alrilix.tokenlib.crypto;
+using com.alrilix.tokenlib.crypto.alrilix;
+using Xunit;
+
+namespace TokenLib.Tests
+{
+    public class CoreRulesTests
+    {
+        [Fact]
+        public void JsonBuilderOutputParsesBackAndBadJsonThrowsParseException()
+        {
+            JSONBuilder builder = new JSONBuilder();
+            builder.beginObject();
+            builder.writeKey("text");
+            builder.writeStringValue("a \"quoted\"\\ line\n");
+            builder.writeKey("none");
+            builder.writeStringValue(null);
+            builder.writeKey("list");
+            builder.beginArray();
+            builder.writeIntValue(7);
+            builder.writeLongValue(1L << 40);
+            builder.endArray();
+            builder.endObject();
+
+            var root = (Dictionary<object, object>)new JSONParser().parse(builder.ToString())[0];
+            Assert.Equal("a \"quoted\"\\ line\n", root["text"]);
+            Assert.Null(root["none"]);
+            var list = (List<object>)root["list"];
+            Assert.Equal(7, list[0]);
+            Assert.Equal(1L << 40, System.Convert.ToInt64(list[1]));
+
+            foreach (string bad in new[] { "", "{", "{\"a\":}", "[1,]", "{\"a\" 1}", "\"open", "{} x" })
+            {
+                Assert.Throws<JSONParseException>(() => new JSONParser().parse(bad));
+            }
+        }
+
+        [Fact]
+        public void PropertiesReadKeyValueLinesInOrder()
+        {
+            Properties properties = new Properties("# comment\nB = two\nA=1\nCOLOUR=0x1A2B3C\n\nbad line\n");
+            Assert.Equal(new[] { "B", "A", "COLOUR" }, properties.keys());
+            Assert.Equal(new[] { "two", "1", "0x1A2B3C" }, properties.values());
+            Assert.Equal("two", properties.getString("B"));
+            Assert.Equal(1, properties.getInteger("A"));
+            Assert.Equal(0x1A2B3C, properties.getInteger("COLOUR"));
+            Assert.Null(properties.getString("missing"));
+            Assert.Null(properties.getInteger("missing"));
+            Assert.Empty(new Properties(null).keys());
+        }
+
+        [Fact]
+        public void CipherTextStealingRoundTripsEveryLength()
+        {
+            AESEngine engine = new AESEngine();
+            engine.setKey(Encoding.ASCII.GetBytes("0123456789abcdef0123456789abcdef"), null);
+            foreach (int length in new[] { 17, 31, 32, 33, 50 })
+            {
+                byte[] plain = Enumerable.Range(0, length).Select(i => (byte)i).ToArray();
+                byte[] encrypted = CipherTextStealingWrapper.encrypt(plain, engine);
+                Assert.Equal(length, encrypted.Length);
+                Assert.NotEqual(plain, encrypted);
+                Assert.Equal(plain, CipherTextStealingWrapper.decrypt(encrypted, engine));
+            }
+        }
+    }
+}
