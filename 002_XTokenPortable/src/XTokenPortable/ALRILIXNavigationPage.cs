@@ -4,7 +4,6 @@ using TokenLib.Standard;
 using Xamarin.Forms;
 
 using static com.alrilix.tokencontroller.TokenController;
-using static com.futurae.xamarin.Controller;
 
 namespace XTokenPortable
 {

@@ -4,7 +4,6 @@ using XTokenPortable;
 using TokenLib.Standard;
 using com.alrilix.tokencontroller;
 using com.alrilix.tokenlib.config;
-using com.alrilix.tokenlib.entities.enums;
 using com.alrilix.tokenlib.storage;
 
 namespace XTokenPortable
@@ -107,15 +106,15 @@ namespace XTokenPortable
                         string message, title;
                         switch (biometricsHelper.GetDeviceAuthType())
                         {
-                            case (DeviceAuthType.DEVICE_AUTH_TOUCHID):
+                            case (DeviceAuthType.TouchId):
                                 message = Translation.t("BIOMETRICS_TOUCHID_USE");
                                 title = Translation.t("BIOMETRICS_TOUCHID_ENABLE");
                                 break;
-                            case (DeviceAuthType.DEVICE_AUTH_SENSOR):
+                            case (DeviceAuthType.Fingerprint):
                                 message = Translation.t("BIOMETRICS_FINGERPRINT_USE");
                                 title = Translation.t("BIOMETRICS_FINGERPRINT_ENABLE");
                                 break;
-                            case (DeviceAuthType.DEVICE_AUTH_FACE_RECOGNITION):
+                            case (DeviceAuthType.FaceId):
                                 message = Translation.t("BIOMETRICS_FACEID_USE");
                                 title = Translation.t("BIOMETRICS_FACEID_ENABLE");
                                 break;
@@ -126,7 +125,7 @@ namespace XTokenPortable
                         }
                         // ShowDialog takes a callback, so this method returns before the user
                         // answers; newPin is captured for SaveAlrilixPin.
-                        PlatformTools.Get().ShowDialog(message, title, Translation.t("MENU_ENABLE"), Translation.t("MENU_NO"), useBiometricsPin =>
+                        PlatformTools.Get().ShowDialog(title, message, Translation.t("MENU_ENABLE"), Translation.t("MENU_NO"), useBiometricsPin =>
                         {
                             if (useBiometricsPin)
                             {
@@ -174,15 +173,15 @@ namespace XTokenPortable
                         string message, title;
                         switch (biometricsHelper.GetDeviceAuthType())
                         {
-                            case (DeviceAuthType.DEVICE_AUTH_TOUCHID):
+                            case (DeviceAuthType.TouchId):
                                 message = Translation.t("BIOMETRICS_TOUCHID_USE");
                                 title = Translation.t("BIOMETRICS_TOUCHID_ENABLE");
                                 break;
-                            case (DeviceAuthType.DEVICE_AUTH_SENSOR):
+                            case (DeviceAuthType.Fingerprint):
                                 message = Translation.t("BIOMETRICS_FINGERPRINT_USE");
                                 title = Translation.t("BIOMETRICS_FINGERPRINT_ENABLE");
                                 break;
-                            case (DeviceAuthType.DEVICE_AUTH_FACE_RECOGNITION):
+                            case (DeviceAuthType.FaceId):
                                 message = Translation.t("BIOMETRICS_FACEID_USE");
                                 title = Translation.t("BIOMETRICS_FACEID_ENABLE");
                                 break;
@@ -191,7 +190,7 @@ namespace XTokenPortable
                                 title = Translation.t("BIOMETRICS_FINGERPRINT_ENABLE");
                                 break;
                         }
-                        PlatformTools.Get().ShowDialog(message, title, Translation.t("MENU_ENABLE"), Translation.t("MENU_NO"), useBiometricsPin =>
+                        PlatformTools.Get().ShowDialog(title, message, Translation.t("MENU_ENABLE"), Translation.t("MENU_NO"), useBiometricsPin =>
                         {
                             if (useBiometricsPin)
                             {

@@ -48,7 +48,7 @@ namespace XTokenPortable
                 if (ShowingBiometricsDialog || BiometricsError)
                     return;
                 // Marks that the next OnAppearingInternal should replay the base appearing logic.
-                // The Fallback, Failed and LockedTooManyAttempts outcomes clear it so the user
+                // The Fallback, AuthFailed and BiometryLocked outcomes clear it so the user
                 // stays on manual PIN entry.
                 FireOnAppearing = true;
                 ShowingBiometricsDialog = true;
@@ -76,7 +76,7 @@ namespace XTokenPortable
                         FireOnAppearing = false;
                         SetFocus();
                         break;
-                    case BiometricsResults.Failed: // too many attempts
+                    case BiometricsResults.AuthFailed: // too many attempts
                         FireOnAppearing = false;
                         TokenController.getInstance().showNotification(
                             Translation.t("BIOMETRICS_AUTH_FAILED_DETAIL"),
@@ -89,7 +89,7 @@ namespace XTokenPortable
                         break;
                     // Only biometrics are locked out, so the typed PIN still works and the reason
                     // is shown in the extra-info label.
-                    case BiometricsResults.LockedTooManyAttempts: // Touch ID locked past tries - pin is still valid
+                    case BiometricsResults.BiometryLocked: // Touch ID locked past tries - pin is still valid
                         FireOnAppearing = false;
                         SetFocus();
                         model.ExtraInfo = Translation.t("BIOMETRICS_TOO_MANY_ATTEMPTS");
@@ -272,7 +272,7 @@ namespace XTokenPortable
                 StringBuilder sb = new StringBuilder();
                 switch (helper.GetDeviceAuthType())
                 {
-                    case DeviceAuthType.FingerPrint:
+                    case DeviceAuthType.TouchId:
                         title = Translation.t("BIOMETRICS_TOUCHID_TITLE");
                         sb.AppendLine(Translation.t("BIOMETRICS_TOUCHID_USE_MESSAGE"));
                         if (hasError)

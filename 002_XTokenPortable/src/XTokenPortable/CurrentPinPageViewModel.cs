@@ -139,7 +139,7 @@ namespace XTokenPortable
         /// </summary>
         public bool CanShowBiometricsByCommand()
         {
-            return OnUnlockCommand != OnUnlockCommand.ChangePin &&
+            return OnUnlockCommand != OnUnlockCommand.SelectChangePin &&
                 OnUnlockCommand != OnUnlockCommand.ImportSecret &&
                 OnUnlockCommand != OnUnlockCommand.AllowBeginExport &&
                 OnUnlockCommand != OnUnlockCommand.AllowBeginDataMigration &&

@@ -1,13 +1,8 @@
 using System;
-using com.alrilix.tokenController;
 using com.alrilix.tokencontroller;
 using com.alrilix.tokenlib.commands;
-using com.alrilix.tokenlib.commands.parser;
 using com.alrilix.tokenlib.config;
-using com.alrilix.tokenlib.model;
-using com.alrilix.tokenlib.model.bridge;
 using com.alrilix.tokenlib.storage;
-using com.alrilix.tokenlib.token;
 using com.alrilix.port;
 
 namespace XTokenPortable

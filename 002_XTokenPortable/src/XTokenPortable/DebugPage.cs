@@ -200,7 +200,7 @@ namespace XTokenPortable
         void HandleActionError (Exception e)
         {
             var msg = (e is NotImplementedException) ? "Action is not available on this platform" : "Action failed";
-            getInstance ().showError (msg, subList: "debug");
+            getInstance ().showError (msg, context: "debug");
         }
 
         /// <summary>

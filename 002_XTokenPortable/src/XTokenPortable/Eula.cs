@@ -1,6 +1,5 @@
 using System;
 using Xamarin.Forms;
-using XToken;
 using TokenLib;
 using TokenLib.Standard;
 using com.alrilix.tokencontroller;

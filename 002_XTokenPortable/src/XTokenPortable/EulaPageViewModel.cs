@@ -16,6 +16,7 @@ namespace XTokenPortable
         }
 
         public bool ShowAcceptButtons { get; set; }
+        public bool EulaComplete => EulaHtml != null;
         public string Title => Translation.t("TITLE_EULA").ToUpper();
         public string IAcceptText => Translation.t("MENU_I_ACCEPT");
         public string IDoNotAcceptText => Translation.t("MENU_I_DO_NOT_ACCEPT");

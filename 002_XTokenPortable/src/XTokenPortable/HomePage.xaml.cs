@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TokenLib;
-using com.almevan.util;
 using com.alrilix.tokencontroller;
-using com.alrilix.tokenlib.logic;
 using com.alrilix.tokenlib.storage;
-using com.alrilix.tokenlib.ui;
 using com.alrilix.tokenlib.config;
 using Xamarin.Forms;
 
@@ -106,7 +103,7 @@ namespace XTokenPortable
         {
             if (SecureStorage.getInstance().getPinRequired())
             {
-                TokenController.getInstance().unlock(OnUnlockCommand.ADD_TOKEN);
+                TokenController.getInstance().unlock(OnUnlockCommand.AddToken);
             }
             else
             {
@@ -123,7 +120,7 @@ namespace XTokenPortable
             // check if pin is active and is required to delete a token -> show pin popup on success
             if (SecureStorage.getInstance().getPinRequired())
             {
-                TokenController.getInstance().unlock(OnUnlockCommand.DELETE_TOKEN);
+                TokenController.getInstance().unlock(OnUnlockCommand.RemoveToken);
             }
             else
             {

@@ -137,7 +137,7 @@ namespace XTokenPortable
             // one, the change-PIN flow starts directly.
             if (SecureStorage.getInstance().getPinRequired())
             {
-                TokenController.getInstance().unlock(OnUnlockCommand.CHANGE_PIN);
+                TokenController.getInstance().unlock(OnUnlockCommand.SelectChangePin);
             }
             else
             {
@@ -195,7 +195,7 @@ namespace XTokenPortable
                 else
                 {
                     // remove pin
-                    TokenController.getInstance().unlock(OnUnlockCommand.REMOVE_PIN);
+                    TokenController.getInstance().unlock(OnUnlockCommand.RemovePin);
                 }
             }
         }
@@ -227,7 +227,7 @@ namespace XTokenPortable
                 if (!sw.IsToggled)
                 {
                     // remove biometrics
-                    TokenController.getInstance().unlock(OnUnlockCommand.REMOVE_BIOMETRICS);
+                    TokenController.getInstance().unlock(OnUnlockCommand.SetBiometricsSetToFalse);
                 }
                 else
                 {
@@ -251,7 +251,7 @@ namespace XTokenPortable
                     }
 
                     // set up biometrics
-                    TokenController.getInstance().unlock(OnUnlockCommand.SET_BIOMETRICS);
+                    TokenController.getInstance().unlock(OnUnlockCommand.SavePinWithBiometrics);
                 }
             }
         }

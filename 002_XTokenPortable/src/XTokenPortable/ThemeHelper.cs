@@ -44,6 +44,7 @@ namespace XTokenPortable
         private Theme currentTheme;
 
         public Color TextColor { get => IntToColor(currentTheme.getColor("TEXT_COLOR")); }
+        public ImageSource Logo { get => "logo.png"; }
 
         public Color BackgroundColor { get => IntToColor(currentTheme.getColor("BACKGROUND_COLOR")); }
         public Color BackgroundColorItem { get => IntToColor(currentTheme.getColor("BACKGROUND_COLOR_ITEM")); }

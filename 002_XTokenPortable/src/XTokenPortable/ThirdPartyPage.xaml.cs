@@ -22,7 +22,7 @@ namespace XTokenPortable
             InitializeComponent();
             BindingContext = vm;
 
-            string html = Platform.getPort().readFile("third_party.html");
+            string html = com.alrilix.port.Platform.getPort().readFile("third_party.html");
             // The template's jump function body differs per platform.
             html = html.Replace("/*!!--jump_function--!*/", GetJumpFunctionImpl());
 

@@ -1088,12 +1088,12 @@ namespace com.alrilix.tokencontroller
 			checkPtaCapability = true;
 		}
 
-		public void showNotification(string message, string title, int nextCommandType = -1)
+		public void showNotification(string message, string title, int nextCommandType = CALLBACK_NOTHING)
 		{
 			view.showNotification(message, title, nextCommandType);
 		}
 		
-		public void showError(string msg, string context, int nextCommandType = -1)
+		public void showError(string msg, string context, int nextCommandType = CALLBACK_NOTHING)
 		{
 			view.showError(msg, context, nextCommandType);
 		}

@@ -183,7 +183,7 @@ namespace XToken.Droid.Biometrics
                     {
                         String decryptedPin = CryptoObjectHelper.TryDecrypt(data, cipher);
                         biometricsResult.Pin = decryptedPin;
-                        biometricsResult.Result = BiometricsResults.Ok;
+                        biometricsResult.Result = BiometricsResults.Success;
                         signal.Release();
                     }
                     catch (Exception)
@@ -281,7 +281,7 @@ namespace XToken.Droid.Biometrics
             }
             else
             {
-                deviceAuthType = DeviceAuthType.Default;
+                deviceAuthType = DeviceAuthType.Fingerprint;
             }
 
             return deviceAuthType.Value;
