@@ -4,6 +4,8 @@ using Android.Views.InputMethods;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(XTokenPortable.AdvancedEntry), typeof(XToken.Droid.AdvancedEntryRenderer))]
+
 namespace XToken.Droid
 {
     /// <summary>

@@ -4,6 +4,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using XTokenPortable;
 
+[assembly: ExportRenderer(typeof(ButtonWithDisabledColors), typeof(XToken.Droid.ButtonWithDisabledColorsRenderer))]
+
 namespace XToken.Droid {
     /// <summary>
     /// Button renderer that shows theme colours for the pressed, enabled and disabled states.

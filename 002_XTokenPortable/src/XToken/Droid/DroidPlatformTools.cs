@@ -26,6 +26,8 @@ using File = System.IO.File;
 using Process = System.Diagnostics.Process;
 using Runtime = Java.Lang.Runtime;
 
+[assembly: Xamarin.Forms.Dependency(typeof(XToken.Droid.DroidPlatformTools))]
+
 namespace XToken.Droid
 {
     public class DroidPlatformTools : IPlatformTools

@@ -4,8 +4,66 @@ namespace XToken.Droid
 {
     public partial class Resource
     {
+        public partial class Color
+        {
+            // aapt resource value: 0x7f050002
+            public const int hint_color = 2131034114;
+            // aapt resource value: 0x7f050000
+            public const int success_color = 2131034112;
+            // aapt resource value: 0x7f050001
+            public const int warning_color = 2131034113;
+        }
+
+        public partial class Drawable
+        {
+            // aapt resource value: 0x7f020001
+            public const int fingerprint_error = 2130837505;
+            // aapt resource value: 0x7f020002
+            public const int fingerprint_icon = 2130837506;
+            // aapt resource value: 0x7f020003
+            public const int fingerprint_success = 2130837507;
+            // aapt resource value: 0x7f020004
+            public const int ic_check_24dp = 2130837508;
+            // aapt resource value: 0x7f020005
+            public const int ic_decline_24dp = 2130837509;
+            // aapt resource value: 0x7f020006
+            public const int ic_notification = 2130837510;
+        }
+
+        public partial class Id
+        {
+            // aapt resource value: 0x7f080003
+            public const int cancel_button = 2131230723;
+            // aapt resource value: 0x7f080000
+            public const int description_text = 2131230720;
+            // aapt resource value: 0x7f080002
+            public const int error_text_view = 2131230722;
+            // aapt resource value: 0x7f080001
+            public const int fingerprint_icon = 2131230721;
+        }
+
+        public partial class Layout
+        {
+            // aapt resource value: 0x7f040000
+            public const int FingerprintDialogContainer = 2130968576;
+            // aapt resource value: 0x7f040001
+            public const int tabs = 2130968577;
+            // aapt resource value: 0x7f040002
+            public const int toolbar = 2130968578;
+        }
+
+        public partial class String
+        {
+            // aapt resource value: 0x7f060001
+            public const int NotificationChannel_ID = 2131099649;
+            // aapt resource value: 0x7f060002
+            public const int default_notification_channel_id = 2131099650;
+        }
+
         public partial class Styleable
         {
+            public static int[] ActionBar, ActionBarLayout, ActionMenuItemView, ActionMenuView, ActionMode, ActivityChooserView, AlertDialog, AnimatedStateListDrawableCompat, AnimatedStateListDrawableItem, AnimatedStateListDrawableTransition, AppBarLayout, AppBarLayoutStates, AppBarLayout_Layout, AppCompatImageView, AppCompatSeekBar, AppCompatTextHelper, AppCompatTextView, AppCompatTheme, BottomAppBar, BottomNavigationView, BottomSheetBehavior_Layout, ButtonBarLayout, CardView, Chip, ChipGroup, CollapsingToolbarLayout, CollapsingToolbarLayout_Layout, ColorStateListItem, CompoundButton, CoordinatorLayout, CoordinatorLayout_Layout, DesignTheme, DrawerArrowToggle, FloatingActionButton, FloatingActionButton_Behavior_Layout, FlowLayout, FontFamily, FontFamilyFont, ForegroundLinearLayout, Fragment, FragmentContainerView, GradientColor, GradientColorItem, LinearLayoutCompat, LinearLayoutCompat_Layout, ListPopupWindow, LoadingImageView, MaterialButton, MaterialCardView, MaterialComponentsTheme, MediaRouteButton, MenuGroup, MenuItem, MenuView, NavigationView, PopupWindow, PopupWindowBackgroundState, RecycleListView, RecyclerView, ScrimInsetsFrameLayout, ScrollingViewBehavior_Layout, SearchView, SignInButton, Snackbar, SnackbarLayout, Spinner, StateListDrawable, StateListDrawableItem, SwitchCompat, TabItem, TabLayout, TextAppearance, TextInputLayout, ThemeEnforcement, Toolbar, View, ViewBackgroundHelper, ViewStubCompat;
+
             static Styleable()
             {
                 ActionBar = new int[] {

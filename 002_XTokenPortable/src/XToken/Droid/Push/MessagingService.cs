@@ -10,7 +10,6 @@ using com.alrilix.tokenlib.storage;
 using Firebase.Messaging;
 using TokenLib;
 using XTokenPortable;
-using DataStorageItem = com.alrilix.tokenlib.storage.DataStorageItem;
 
 namespace XToken.Droid.Push
 {
@@ -106,7 +105,7 @@ namespace XToken.Droid.Push
                 style.AddLine(Translation.ForceRightAlignAndroid(challenge.token));
                 style.AddLine(Translation.ForceRightAlignAndroid($"{challenge.component} / {challenge.userName}"));
                 style.AddLine(Translation.ForceRightAlignAndroid(challenge.ipAddress));
-                style.AddLine(Translation.ForceRightAlignAndroid(challenge.timeStamp.HasValue ? platformTools.GetFormattedDateTime(challenge.timeStamp.Value.ConvertDateTimeToUnixTime()) : string.Empty));
+                style.AddLine(Translation.ForceRightAlignAndroid(challenge.timeStamp.HasValue ? platformTools.GetFormattedDateTime(TimeUtils.ConvertDateTimeToUnixTime(challenge.timeStamp.Value)) : string.Empty));
                 style.SetBigContentTitle(Translation.ForceRightAlignAndroid(com.alrilix.tokenlib.config.Theme.getInstance().getString("APP_DESCRIPTION")));
 
                 NotificationCompat.Action rejectAction =

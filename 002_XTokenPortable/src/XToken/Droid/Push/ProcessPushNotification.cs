@@ -5,7 +5,6 @@ using Android.OS;
 using AndroidX.Core.App;
 using Xamarin.Forms;
 using XTokenPortable;
-using DataStorageItem = com.alrilix.tokenlib.storage.DataStorageItem;
 
 namespace XToken.Droid.Push
 {

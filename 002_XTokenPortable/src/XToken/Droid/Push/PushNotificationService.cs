@@ -7,9 +7,7 @@ using Android.Util;
 using Firebase.Messaging;
 using AndroidX.Core.App;
 
-using com.alrilix.tokenlib.push;
 using com.alrilix.tokenlib.config;
-using com.alrilix.tokenlib.tokenmanager;
 using Android.Media;
 using Android.Net;
 

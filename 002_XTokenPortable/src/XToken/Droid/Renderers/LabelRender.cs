@@ -6,6 +6,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using XTokenUI.Shared.GestureRecognizers;
 
+[assembly: ExportRenderer(typeof(XTokenUI.Shared.OtpLabel), typeof(XToken.Droid.Renderers.LabelRender))]
+
 namespace XToken.Droid.Renderers
 {
     public class LabelRender : LabelRenderer
