@@ -14,7 +14,7 @@ namespace Android.Stub
 
         static readonly object gate = new object();
         static readonly List<Item> queue = new List<Item>();
-        static long seq;
+        static long seq, immediate;
         static Thread thread;
 
         /// <summary>Runs after each item (the Forms stand-in uses it to follow page changes).</summary>
@@ -47,6 +47,7 @@ namespace Android.Stub
             if (action == null) throw new ArgumentNullException(nameof(action));
             lock (gate)
             {
+                if (delay <= TimeSpan.Zero) immediate++;
                 var item = new Item { Due = Now + (long)Math.Max(0, delay.TotalMilliseconds), Seq = seq++, Run = action };
                 int i = queue.FindIndex(x => x.Due > item.Due);
                 queue.Insert(i < 0 ? queue.Count : i, item);
@@ -59,6 +60,10 @@ namespace Android.Stub
         {
             lock (gate) queue.RemoveAll(x => x.Run.Equals(action));
         }
+
+        /// <summary>How many actions have been posted to run at once (not delayed) so far: the host
+        /// watches it to tell when the app's threads have stopped posting back.</summary>
+        public static long ImmediatePosts { get { lock (gate) return immediate; } }
 
         /// <summary>Number of queued actions, delayed ones included.</summary>
         public static int Pending { get { lock (gate) return queue.Count; } }
