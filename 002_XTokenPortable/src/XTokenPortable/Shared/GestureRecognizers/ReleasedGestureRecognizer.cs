@@ -1,28 +1,9 @@
-using System.Windows.Input;
-using Xamarin.Forms;
-
 namespace XTokenUI.Shared.GestureRecognizers
 {
     /// <summary>
-    /// Holds the command that the platform renderer runs, with CommandParameter, when a touch
-    /// is lifted on the view.
+    /// Its command runs when a touch goes up from the view.
     /// </summary>
-    public class ReleasedGestureRecognizer : Element, IGestureRecognizer
+    public class ReleasedGestureRecognizer : CommandGestureRecognizer
     {
-        public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(ReleasedGestureRecognizer));
-
-        public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(ReleasedGestureRecognizer));
-
-        public ICommand Command
-        {
-            get => (ICommand)GetValue(CommandProperty);
-            set => SetValue(CommandProperty, value);
-        }
-
-        public object CommandParameter
-        {
-            get => GetValue(CommandParameterProperty);
-            set => SetValue(CommandParameterProperty, value);
-        }
     }
 }
