@@ -45,7 +45,16 @@ namespace TokenLib
             Logger.Initialize(platformTools);
             TokenLib.Standard.PlatformTools.Set(platformTools);
 
-            IStorageConverter oldStorageConverter = platformTools.GetStorageConverter();
+            IStorageConverter oldStorageConverter = null;
+            try
+            {
+                oldStorageConverter = platformTools.GetStorageConverter();
+            }
+            catch (Exception e)
+            {
+                // An old storage that cannot be read is not migrated; the debug page tells why.
+                Logger.Log("error, storage converter, " + e);
+            }
             XStorageProvider.source = platformTools.CreateStorageProviderSource();
             XPort.httpClientFactory = platformTools.CreateHttpClientFactory();
             Platform.setPort(new XPort());

@@ -281,9 +281,6 @@ namespace XTokenPortable
                 // This is set after Info, so the Copy/Share buttons are enabled only once text is
                 // present.
                 model.InfoComplete = true;
-                // Reloading the XAML replaces the page content, including the log-state button.
-                // That button has no Text in the XAML, so its text is set again on the next line.
-                InitializeComponent (); 
                 InternalLogStateToButton ();
             });
         }
