@@ -131,6 +131,8 @@ namespace AndroidHost
                     try { Execute(command.Trim()); }
                     catch (Oops e) { error = "error: " + e.Message; }
                     catch (Exception e) { Crash(e); }
+                    // An empty item lets the platform follow the page changes the command made.
+                    MainLoop.Post(delegate { });
                     Settle();
                 }
             }

@@ -16,6 +16,8 @@ namespace XTokenUI.Shared
         public CustomProgressBar()
         {
             HeightRequest = 4;
+            // Hidden until the page shows a code with it.
+            IsVisible = false;
             Children.Add(fill, new Rectangle(0, 0, 0, 1), AbsoluteLayoutFlags.All);
         }
 
