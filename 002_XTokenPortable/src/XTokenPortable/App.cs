@@ -204,7 +204,7 @@ public class App : Xamarin.Forms.Application
 		  }
 		  else
 		  {
-		    com.alrilix.tokencontroller.TokenController.getInstance().setActionAfterStart(() =>
+		    com.alrilix.tokencontroller.TokenController.getInstance().setActionAfterStart(() => Device.BeginInvokeOnMainThread(() =>
 			  {
 			    if (TryAddExternalToken(activationUrl))
 			      return;
@@ -227,7 +227,7 @@ public class App : Xamarin.Forms.Application
 			        }
 			      }
 			    }
-			  });
+			  }));
 			  TokenController.getInstance().startNormally();
 			}
 		}
