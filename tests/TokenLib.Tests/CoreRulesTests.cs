@@ -5,6 +5,7 @@ using com.alrilix.tokenlib.commands.json;
 using com.alrilix.tokenlib.config;
 using com.alrilix.tokenlib.crypto;
 using com.alrilix.tokenlib.crypto.alrilix;
+using TokenLib.Standard;
 using Xunit;
 
 namespace TokenLib.Tests
@@ -67,6 +68,26 @@ namespace TokenLib.Tests
                 Assert.NotEqual(plain, encrypted);
                 Assert.Equal(plain, CipherTextStealingWrapper.decrypt(encrypted, engine));
             }
+        }
+
+        [Fact]
+        public void ApprovedIpsSurviveAndOnlyATruncatedFileIsDropped()
+        {
+            TestPlatformTools.Start();
+            string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ipstore-" + System.Guid.NewGuid());
+            System.IO.Directory.CreateDirectory(root);
+            string file = System.IO.Path.Combine(root, "ip_token_data_store.xml");
+            IPTokenDataStore store = new IPTokenDataStore(root);
+            store.Add("192.0.2.1");
+            store.Save();
+            Assert.True(new IPTokenDataStore(root).Exists("192.0.2.1"));
+
+            string saved = System.IO.File.ReadAllText(file);
+            System.IO.File.WriteAllText(file, saved.Substring(0, saved.Length / 2));
+            Assert.False(new IPTokenDataStore(root).Exists("192.0.2.1"));
+
+            System.IO.File.WriteAllText(file, saved.Replace("192.0.2.1", "<bad>"));
+            Assert.ThrowsAny<System.Exception>(() => new IPTokenDataStore(root));
         }
     }
 }

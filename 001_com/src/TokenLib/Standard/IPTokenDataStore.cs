@@ -57,7 +57,7 @@ namespace TokenLib.Standard
                 // A file ending with this end tag is treated as complete, and its read error is
                 // rethrown. Otherwise it counts as partly written, and the store keeps its empty
                 // list.
-                if (data.EndsWith("</ArrayOfKeyValueOfstringanyType>"))
+                if (data.EndsWith("</ArrayOfstring>"))
                 {
                     // complete but failed to be deserialized
                     throw e;
