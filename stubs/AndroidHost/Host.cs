@@ -193,10 +193,10 @@ namespace AndroidHost
                 return line;
             }
 
-            /// <summary>Waits up to ms for one due action, runs it, and makes renderers for what it added.</summary>
+            /// <summary>Waits up to ms for one due action and runs it.</summary>
             void Step(int ms)
             {
-                try { if (MainLoop.RunOnce(TimeSpan.FromMilliseconds(ms))) MakeRenderers(); }
+                try { MainLoop.RunOnce(TimeSpan.FromMilliseconds(ms)); }
                 catch (Exception e) { Crash(e); }
             }
 

@@ -16,20 +16,21 @@ namespace com.alrilix.tokenlib.commands
 	public class TokenCommand
 	{
 		private readonly string tokenId;
-		private readonly Dictionary<string, string> values = new Dictionary<string, string>();
+		private readonly Dictionary<string, string> values;
 		private readonly string configUrl;
 		private readonly byte[] seed;
 		private readonly byte[] verification;
 		private readonly string userKeyEncoding;
 		private IOTPGenerator generator;
 
-		private TokenCommand(string tokenId, string configUrl, byte[] seed, byte[] verification, string type, string hashAlgorithm, string userKeyEncoding)
+		private TokenCommand(string tokenId, Dictionary<string, string> values, string configUrl, byte[] seed, byte[] verification, string type, string hashAlgorithm, string userKeyEncoding)
 		{
 			if (seed.Length < 8)
 			{
 				throw new InvalidCommandException("Seed too short");
 			}
 			this.tokenId = tokenId;
+			this.values = values;
 			this.configUrl = configUrl;
 			this.seed = seed;
 			this.verification = verification;
@@ -65,16 +66,11 @@ namespace com.alrilix.tokenlib.commands
 			}
 
 			string value;
-			TokenCommand result = new TokenCommand(tokenId, configUrl, decode(seed),
+			return new TokenCommand(tokenId, values, configUrl, decode(seed),
 				string.IsNullOrEmpty(verification) ? null : decode(verification),
 				values.TryGetValue(StorageKeys.ALGO_TYPE, out value) ? value : StorageValues.ALGO_OATH,
 				values.TryGetValue(StorageKeys.HASH_ALGORITHM, out value) ? value : "sha1",
 				values.TryGetValue(StorageKeys.USER_KEY_ENCODING, out value) ? value : StorageValues.ENCODING_ASCII);
-			foreach (KeyValuePair<string, string> entry in values)
-			{
-				result.values[entry.Key] = entry.Value;
-			}
-			return result;
 		}
 
 		internal static TokenCommand load(string tokenId)
@@ -88,7 +84,7 @@ namespace com.alrilix.tokenlib.commands
 			catch (StorageProviderException_NotFound)
 			{
 			}
-			return new TokenCommand(tokenId, null, storage.getValue(tokenId, StorageKeys.COMMANDKEY_TOKEN_SEED), verification,
+			return new TokenCommand(tokenId, new Dictionary<string, string>(), null, storage.getValue(tokenId, StorageKeys.COMMANDKEY_TOKEN_SEED), verification,
 				storage.getStringWithDefault(tokenId, StorageKeys.ALGO_TYPE, StorageValues.ALGO_OATH),
 				storage.getStringWithDefault(tokenId, StorageKeys.HASH_ALGORITHM, "sha1"),
 				storage.getStringWithDefault(tokenId, StorageKeys.USER_KEY_ENCODING, StorageValues.ENCODING_ASCII));
