@@ -5,7 +5,11 @@ using com.alrilix.tokenlib.commands.json;
 using com.alrilix.tokenlib.config;
 using com.alrilix.tokenlib.crypto;
 using com.alrilix.tokenlib.crypto.alrilix;
+using com.alrilix.tokenlib.pta;
+using com.alrilix.tokenlib.utils;
+using com.alrilix.tokenlib.utils.checksums;
 using TokenLib.Standard;
+using TokenLib.TranslatedFromJava.com.alrilix.tokenlib.pta;
 using Xunit;
 
 namespace TokenLib.Tests
@@ -88,6 +92,40 @@ namespace TokenLib.Tests
 
             System.IO.File.WriteAllText(file, saved.Replace("192.0.2.1", "<bad>"));
             Assert.ThrowsAny<System.Exception>(() => new IPTokenDataStore(root));
+        }
+
+        [Fact]
+        public void NotificationChallengeLinesAreCheckedWithEitherLineEnding()
+        {
+            TestPlatformTools.Start();
+            string data = "{\"userName\": \"alice\", \"IPaddress\": \"192.0.2.1\"}";
+            string identicon = PtaChallengeData.generateIdenticon(data);
+            foreach (string newLine in new[] { "\r\n", "\n" })
+            {
+                NotificationChecker.ChallengeTest(data, identicon + newLine + "alice / 192.0.2.1");
+                Assert.Throws<UtilException>(() => NotificationChecker.ChallengeTest(data, identicon + newLine + "bob / 192.0.2.1"));
+            }
+            Assert.Throws<UtilException>(() => NotificationChecker.ChallengeTest(data, "x" + identicon + "\nalice"));
+        }
+
+        [Fact]
+        public void ABackgroundRunThatThrowsStillCompletesAndLaterRunsGoOn()
+        {
+            TestPlatformTools.Start();
+            int runs = 0;
+            RepeatableBackgroundTask task = new RepeatableBackgroundTask(() => { if (++runs == 1) throw new System.InvalidOperationException("first run"); });
+            Assert.True(System.Threading.Tasks.Task.Run(() => task.waitFor(task.start())).Wait(5000));
+            Assert.True(System.Threading.Tasks.Task.Run(() => task.waitFor(task.start())).Wait(5000));
+            Assert.Equal(2, runs);
+        }
+
+        [Fact]
+        public void Crc16IsCcittAndStaysRightOnParallelThreads()
+        {
+            Assert.Equal(0x29B1, CRC16.calculate(Encoding.ASCII.GetBytes("123456789")) & 0xFFFF);
+            byte[][] inputs = Enumerable.Range(0, 64).Select(i => Enumerable.Repeat((byte)i, 64 + i).ToArray()).ToArray();
+            short[] expected = inputs.Select(CRC16.calculate).ToArray();
+            System.Threading.Tasks.Parallel.For(0, 20000, i => Assert.Equal(expected[i % 64], CRC16.calculate(inputs[i % 64])));
         }
     }
 }

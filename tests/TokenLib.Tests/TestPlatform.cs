@@ -81,6 +81,7 @@ namespace TokenLib.Tests
         public string Otp;
         public DateTime? ValidityBegin;
         public OnUnlockCommand? AskedPin;
+        public int ErrorCallback;
         /// <summary>The answer to the optional-PIN prompt: true sets up a PIN, false keeps none.</summary>
         public bool AnswerYes;
 
@@ -96,7 +97,11 @@ namespace TokenLib.Tests
         public void quitWithoutMessage() { }
         public void Lock(bool callUnlock) { }
         public void prepareToLock() { }
-        public void showError(string msg, string context, int nextCommandType) => Errors.Add(msg);
+        public void showError(string msg, string context, int nextCommandType)
+        {
+            Errors.Add(msg);
+            ErrorCallback = nextCommandType;
+        }
         public void settingsMenu() { }
         public void newTokenPrompt(TokenInfo tokenInfo, string userKeyEncoding) { }
         public void showOtp(string otpString, DateTime? validityBegin, DateTime? validityEnd, TokenInfo tokenInfo, bool refreshOnly)

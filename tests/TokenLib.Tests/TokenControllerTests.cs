@@ -5,6 +5,7 @@ using com.alrilix.tokencontroller;
 using com.alrilix.tokenlib;
 using com.alrilix.tokenlib.config;
 using com.alrilix.tokenlib.storage;
+using com.alrilix.tokenlib.utils;
 using TokenLib.Standard.TranslatedFromJava.com.alrilix.tokenlib.commands;
 using Xunit;
 
@@ -77,6 +78,12 @@ namespace TokenLib.Tests
             Assert.Equal(3, view.Errors.Count);
             Assert.All(view.Errors, e => Assert.Equal(Translation.t("ERROR_CORRUPTED_COMMAND"), e));
             Assert.Empty(SecureStorage.getInstance().getTokens());
+
+            // A listed token with neither secret nor stored command: the error leads to the main menu.
+            SecureStorage.getInstance().setValue("t4", StorageKeys.TOKEN_DESCRIPTION, Util.stringToBytes("Broken"));
+            controller.selectToken(0);
+            Assert.Equal(Translation.t("ERROR_CORRUPTED_COMMAND"), view.Errors[3]);
+            Assert.Equal(TokenController.CALLBACK_MAIN_MENU, view.ErrorCallback);
         }
 
         [Fact]

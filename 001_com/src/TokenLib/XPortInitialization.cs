@@ -59,7 +59,7 @@ namespace TokenLib
             XPort.httpClientFactory = platformTools.CreateHttpClientFactory();
             Platform.setPort(new XPort());
 
-            string language = platformTools.GetCurrentOsLanguage();
+            string language = GetOldStorageLanguageIfExists(oldStorageConverter) ?? platformTools.GetCurrentOsLanguage();
 
             // loadLocales returns the locale actually chosen, which may differ from the OS
             // language asked for.

@@ -199,13 +199,14 @@ namespace com.alrilix.tokencontroller
 		{
 			// httpLock guards isHttpConnectionRunning. A call made while a fetch is still marked
 			// running is dropped silently. The flag is cleared again in getURLSucceeded and
-			// getURLFailed.
+			// getURLFailed, or at once when no URL is given.
 			lock (httpLock) {
 				if (!isHttpConnectionRunning) {
 					isHttpConnectionRunning = true;
 					if (!String.IsNullOrEmpty(newActivationUrl)) {
 						launchURLGetter(newActivationUrl);
 					} else {
+						isHttpConnectionRunning = false;
 						view.showError(Translation.t("ERROR_INTERNAL_CONFIGURATION_ERROR"), "get new config error", CALLBACK_QUIT);
 					}
 				}
@@ -690,7 +691,7 @@ namespace com.alrilix.tokencontroller
 					}
 				}
 			} catch (StorageException stex) {
-				view.showError(Translation.t("ERROR_CORRUPTED_COMMAND"), "selectToken: " + stex.getMessage(), tokenIndex);
+				view.showError(Translation.t("ERROR_CORRUPTED_COMMAND"), "selectToken: " + stex.getMessage(), CALLBACK_MAIN_MENU);
 			} catch (AlrilixTokenException etex) {
 				view.showError(etex.getMessage(), "selectToken", CALLBACK_QUIT);
 			}

@@ -16,7 +16,7 @@ namespace com.alrilix.tokenlib
 		{
 		}
 
-		public NotImplementedException(string msg) : base(Translation.t("ERROR_NOT_IMPLEMENTED: " + msg))
+		public NotImplementedException(string msg) : base(Translation.t("ERROR_NOT_IMPLEMENTED") + ": " + msg)
 		{
 		}
 	}

@@ -76,6 +76,7 @@ namespace com.alrilix.tokenlib.pta
 			realm = "";
 			component = "";
 			ipAddress = "";
+			needApproveIP = false;
 		}
 
 		/// <summary>
@@ -151,9 +152,7 @@ namespace com.alrilix.tokenlib.pta
 			{
 				try
 				{
-					// getStringOrNull does not throw, so this can set component to null when
-					// componentStr is absent.
-					component = getStringOrNull(root, "componentStr");
+					component = getStringOrNull(root, "componentStr") ?? Translation.t("PTA_UNKNOWN");
 				}
 				catch (Exception ignored)
 				{

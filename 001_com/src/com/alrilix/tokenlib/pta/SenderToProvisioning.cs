@@ -192,7 +192,7 @@ namespace com.alrilix.tokenlib.pta
 			int firstSlashAfterProtocol = configURL.IndexOf("/", doubleSlash + 2);
 
 			if (firstSlashAfterProtocol < 0) {
-				return "https://provisioning.example/phone/message";
+				return configURL + "/phone/message";
 			}
 
 			configURL = configURL.Substring(0, firstSlashAfterProtocol);

@@ -114,8 +114,16 @@ namespace com.alrilix.tokenlib.utils
 		{
 			while (true)
 			{
-				// Runs outside the lock so start() can schedule a rerun meanwhile.
-				this.action();
+				// Runs outside the lock so start() can schedule a rerun meanwhile. A run that
+				// throws still counts as completed, so waiters and later starts go on.
+				try
+				{
+					this.action();
+				}
+				catch (Exception e)
+				{
+					Logger.Log("background task, error, " + e);
+				}
 
 				lock (syncObj)
 				{

@@ -13,10 +13,14 @@ namespace com.alrilix.tokenlib.utils.checksums
 		/// </summary>
 		public static short calculate(byte[] bytes)
 		{
-			// The result is signed, so CRCs above 0x7FFF come back negative.
-			reset();
-			update(bytes);
-			return crc;
+			// The result is signed, so CRCs above 0x7FFF come back negative. The running value
+			// is shared, so one calculation runs at a time.
+			lock (crcTable)
+			{
+				reset();
+				update(bytes);
+				return crc;
+			}
 		}
 
 		static CRC16()

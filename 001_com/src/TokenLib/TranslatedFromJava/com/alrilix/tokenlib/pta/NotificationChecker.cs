@@ -36,9 +36,9 @@ namespace TokenLib.TranslatedFromJava.com.alrilix.tokenlib.pta
 			}
 
 			//rest of lines contain challenges
-			const int skipLinesNotification = 2;
-			// The first two entries are skipped. With CRLF endings the second entry is the empty
-			// string between '\r' and '\n'.
+			const int skipLinesNotification = 1;
+			// Only the identicon line is skipped. With CRLF endings the empty strings between
+			// '\r' and '\n' pass the check below.
 			int skipLines = skipLinesNotification;
 			foreach (string challenge in challenges)
 			{

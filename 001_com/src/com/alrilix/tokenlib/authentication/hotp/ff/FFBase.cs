@@ -28,9 +28,8 @@ namespace com.alrilix.tokenlib.authentication.hotp.ff
         }
 
         /// <summary>
-        /// Takes ownership of key_sink and destroys it. An existing non-empty staticKey is reused,
-        /// so a longer key_sink overflows Array.Copy, and a shorter one leaves old bytes at the
-        /// end.
+        /// Takes ownership of key_sink and destroys it. An existing staticKey is reused only when
+        /// it has the new key's length.
         /// </summary>
         public virtual void setKeyAndCounter(byte[] counter, SecureBuffer key_sink)
         {
@@ -39,7 +38,7 @@ namespace com.alrilix.tokenlib.authentication.hotp.ff
                 dynamicKey = com.alrilix.tokenlib.utils.Util.bytesToLong(counter);
                 int keyLength = key_sink.lookAtData().Length;
 
-                if (staticKey == null || staticKey.lookAtData().Length == 0)
+                if (staticKey == null || staticKey.lookAtData()?.Length != keyLength)
                 {
                     if (staticKey != null)
                     {
@@ -140,7 +139,7 @@ namespace com.alrilix.tokenlib.authentication.hotp.ff
 
         public virtual void destroyDataLate()
         {
-            destroyDataInternal();
+            destroyDataInternalLate();
         }
 
         protected virtual void finalize()
