@@ -63,8 +63,12 @@ namespace AndroidHost.Tests
                 phone.Do("tap " + phone.Number("(I accept)"));
                 phone.Do("tap " + phone.Number("<plus_button.png>"));
                 Assert.StartsWith("page: CustomScanPage", phone.Do("allow"));
-                // The link host CustomScanPage accepts, before '@' (user info): the request goes to 127.0.0.1.
-                var shown = phone.Do("scan " + Server.Url.Replace("https://", "https://m.token.example@") + "/p/" + code["code"]);
+                // A host that only begins like a link host is no activation link.
+                Assert.Contains("The QR code does not contain a valid activation link.", phone.Do("scan https://m.token.example.org/p/" + code["code"]));
+                Answer(phone, "OK");
+                Assert.StartsWith("page: CustomScanPage", phone.Do("tap " + phone.Number("<plus_button.png>")));
+                // The link host CustomScanPage accepts, which /etc/hosts maps to 127.0.0.1 (.ci/run adds it).
+                var shown = phone.Do("scan " + Server.Url.Replace("127.0.0.1", "m.token.example") + "/p/" + code["code"]);
                 Assert.Contains("page: WaitPage", shown);
                 Assert.Contains("Test TOTP " + code["code"], Answer(phone, "No"));
             }
@@ -90,6 +94,9 @@ namespace AndroidHost.Tests
         {
             using (var phone = Activated(out string token))
             {
+                // A message without its keyHandle is dropped.
+                Assert.StartsWith("page: HomePage", phone.Do("push {\"key\":\"x\"}"));
+                Assert.DoesNotContain("!! the app threw", phone.Screen);
                 var c = Challenge(token);
                 Assert.StartsWith("page: ConfirmPtaPage \"LOGIN REQUEST\"", phone.Do("push " + c.Push));
                 Assert.Contains("toast: Response sent.", phone.Do("tap " + Area(phone, "Approve")));

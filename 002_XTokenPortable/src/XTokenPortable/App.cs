@@ -387,7 +387,7 @@ public class App : Xamarin.Forms.Application
 					
 					if (receivedUrl.ToLowerInvariant().StartsWith(scheme))
 					{
-						url = "http://" + receivedUrl.Substring(scheme.Length);
+						url = "https://" + receivedUrl.Substring(scheme.Length);
 						break;
 					}
 				}

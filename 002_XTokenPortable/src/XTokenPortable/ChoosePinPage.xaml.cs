@@ -243,12 +243,13 @@ namespace XTokenPortable
         }
 
         protected override bool OnBackButtonPressed() {
+            bool handled = true;
             Back(() => {
-                base.OnBackButtonPressed();
+                handled = base.OnBackButtonPressed();
             });
-            // Returning false does not cancel the hardware back press; Back runs
-            // base.OnBackButtonPressed only when no new store is being created.
-            return false;
+            // Back runs base.OnBackButtonPressed only when no new store is being created;
+            // otherwise the hardware back press is cancelled and navigation is left to Back.
+            return handled;
         }
 
         void Back(Action defaultAction)

@@ -157,6 +157,7 @@ namespace XTokenPortable
             // Resets the spinner each time the page appears, so an earlier TurnWaiting call does
             // not leave the buttons hidden behind it.
             WaitIndicatorWrapper.IsVisible = false;
+            ButtonsWrapper.IsVisible = true;
             InConfirmPtaPage = true;
         }
 

@@ -47,7 +47,7 @@ namespace XTokenPortable
                 // appearance.
                 if (ShowingBiometricsDialog || BiometricsError)
                     return;
-                // Marks that the next OnAppearingInternal should replay the base appearing logic.
+                // Marks that the next OnAppearingInternal should replay the appearing logic.
                 // The Fallback, AuthFailed and BiometryLocked outcomes clear it so the user
                 // stays on manual PIN entry.
                 FireOnAppearing = true;
@@ -411,13 +411,13 @@ namespace XTokenPortable
         }
 
         /// <summary>
-        /// Meant to be called when the app returns to the foreground. It replays only the base
+        /// Meant to be called when the app returns to the foreground. It replays the page's
         /// appearing logic, or just restores focus when biometrics fell back to the PIN.
         /// </summary>
         public void OnAppearingInternal()
         {
             if (FireOnAppearing)
-                Device.BeginInvokeOnMainThread(() => base.OnAppearing());
+                Device.BeginInvokeOnMainThread(() => OnAppearing());
             else
                 SetFocus();
         }

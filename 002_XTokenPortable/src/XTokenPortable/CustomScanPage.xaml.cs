@@ -82,10 +82,10 @@ namespace XTokenPortable
             alrilixLinks.Add("https://m.tokenbeta.example");
             alrilixLinks.Add("https://m.tokenrs.example");
 
-            // Matching lowercases the scanned text and compares it against lowercase prefixes, so
-            // letter case is ignored. Once a prefix matches, this returns true even if activation
+            // The scanned link's scheme and host (lowercased by Uri) must be one of these, so
+            // letter case is ignored. Once one matches, this returns true even if activation
             // fails later.
-            if (alrilixLinks.FindAll((o) => text.ToLower().StartsWith(o)).Count() == 0) return false;
+            if (!Uri.TryCreate(text, UriKind.Absolute, out Uri link) || !alrilixLinks.Contains(link.GetLeftPart(UriPartial.Scheme) + link.Host)) return false;
 
             Device.BeginInvokeOnMainThread(() =>
             {

@@ -551,6 +551,8 @@ namespace XTokenPortable
                 }
                 catch (Exception)
                 {
+                    // No dialog could be shown: go on as if it was closed, so the flow is not stuck.
+                    callback(false);
                 }
             });
         }

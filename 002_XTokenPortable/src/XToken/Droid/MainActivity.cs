@@ -178,6 +178,10 @@ namespace XToken.Droid
                 {
                     Android.Net.Uri deepLink = ((result as PendingDynamicLinkData)?.Link);
                     Logger.Log("invitation, pending dynamic link");
+                    if (deepLink == null)
+                    {
+                        return;
+                    }
 
                     string url = deepLink.ToString();
                     // lastProcessedUrl is static and shared with ProcessUrl, so one link opened by

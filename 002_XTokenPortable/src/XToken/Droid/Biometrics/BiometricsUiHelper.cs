@@ -86,8 +86,9 @@ namespace XToken.Droid.Biometrics
         public override void OnAuthenticationError([GeneratedEnum] FingerprintState errorCode, ICharSequence errString)
         {
             // This cancel is matched by its exact system message text, which can vary with device
-            // language. When it does not match, the path below runs instead.
-            if (errorCode == FingerprintState.ErrorCanceled && errString.ToString() == "Fingerprint operation canceled.")
+            // language. When it does not match, the path below runs instead. A cancel by
+            // StopListening is no error and closes nothing.
+            if (!_selfCancelled && errorCode == FingerprintState.ErrorCanceled && errString.ToString() == "Fingerprint operation canceled.")
             {
                 _callback.OnCancel(false);
                 return;

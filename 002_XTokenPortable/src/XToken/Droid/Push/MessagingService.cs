@@ -13,7 +13,7 @@ using XTokenPortable;
 
 namespace XToken.Droid.Push
 {
-    [Service(Exported = true)]
+    [Service(Exported = false)]
     [IntentFilter(new[] { "com.google.firebase.MESSAGING_EVENT" })]
     public class MessagingService : FirebaseMessagingService
     {
@@ -34,8 +34,8 @@ namespace XToken.Droid.Push
 
             Logger.Log("entry, OnMessageReceived");
             var data = message.Data;
-            var key = data["key"];
-            var keyHandle = data["keyHandle"];
+            data.TryGetValue("key", out string key);
+            data.TryGetValue("keyHandle", out string keyHandle);
             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(keyHandle))
             {
                 return;
