@@ -9,7 +9,6 @@ using com.alrilix.tokenlib.pta;
 using com.alrilix.tokenlib.utils;
 using com.alrilix.tokenlib.utils.checksums;
 using TokenLib.Standard;
-using TokenLib.TranslatedFromJava.com.alrilix.tokenlib.pta;
 using Xunit;
 
 namespace TokenLib.Tests

@@ -6,7 +6,7 @@ using com.alrilix.tokenlib;
 using com.alrilix.tokenlib.config;
 using com.alrilix.tokenlib.storage;
 using com.alrilix.tokenlib.utils;
-using TokenLib.Standard.TranslatedFromJava.com.alrilix.tokenlib.commands;
+using com.alrilix.tokenlib.commands;
 using Xunit;
 
 namespace TokenLib.Tests

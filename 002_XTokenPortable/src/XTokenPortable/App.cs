@@ -406,7 +406,7 @@ public class App : Xamarin.Forms.Application
 			string gaString;
 			try
 			{
-				gaString = TokenLib.Standard.TranslatedFromJava.com.alrilix.tokenlib.commands.ThirdPartyCommands.GAUrlToAlrilixCommand(text);
+				gaString = com.alrilix.tokenlib.commands.ThirdPartyCommands.GAUrlToAlrilixCommand(text);
 			}
 			catch (Exception)
 			{

@@ -6,7 +6,6 @@ using com.alrilix.tokenlib.utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TokenLib.Standard.TranslatedFromJava.com.alrilix.tokenlib.commands;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ZXing.Net.Mobile.Forms;

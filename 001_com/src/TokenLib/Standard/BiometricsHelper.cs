@@ -3,7 +3,6 @@ using com.alrilix.tokenlib.storage;
 using com.alrilix.tokenlib.utils;
 using System;
 using System.Threading.Tasks;
-using TokenLib.Standard.TranslatedFromJava.com.alrilix.tokenlib.utils;
 
 namespace TokenLib.Standard
 {

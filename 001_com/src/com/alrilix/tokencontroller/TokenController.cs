@@ -14,7 +14,6 @@ using com.alrilix.tokenlib.storage;
 using com.alrilix.tokenlib.utils;
 using com.alrilix.port;
 
-using TokenLib.Standard.TranslatedFromJava.com.alrilix.tokencontroller;
 using TokenLib;
 
 namespace com.alrilix.tokencontroller

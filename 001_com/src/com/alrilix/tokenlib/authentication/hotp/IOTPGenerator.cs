@@ -1,5 +1,4 @@
 using com.alrilix.tokenlib.utils;
-using TokenLib.Standard.TranslatedFromJava.com.alrilix.tokenlib.utils;
 
 namespace com.alrilix.tokenlib.authentication.hotp
 {

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using com.alrilix.tokenlib.commands.json;
-using com.alrilix.tokenlib.pta;
 using com.alrilix.tokenlib.utils;
 
-namespace TokenLib.TranslatedFromJava.com.alrilix.tokenlib.pta
+namespace com.alrilix.tokenlib.pta
 {
 	public class NotificationChecker
 	{

@@ -1,7 +1,6 @@
 using System;
-using com.alrilix.tokenlib.utils;
 
-namespace TokenLib.Standard.TranslatedFromJava.com.alrilix.tokenlib.utils
+namespace com.alrilix.tokenlib.utils
 {
     /// <summary>
     /// RFC 4648 Base32 (A-Z, 2-7), as used for otpauth secrets.

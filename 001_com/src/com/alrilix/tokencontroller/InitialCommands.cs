@@ -1,4 +1,4 @@
-namespace TokenLib.Standard.TranslatedFromJava.com.alrilix.tokencontroller
+namespace com.alrilix.tokencontroller
 {
     /// <summary>
     /// Immutable bundle of the setup command text, configuration URL and whether to ask for PIN

@@ -1,13 +1,13 @@
 using com.alrilix.tokencontroller;
 using com.alrilix.tokenlib.commands.json;
+using com.alrilix.tokenlib.utils;
 using System;
 using System.IO;
 using System.Linq;
 using System.Text;
 using TokenLib.Standard;
-using TokenLib.Standard.TranslatedFromJava.com.alrilix.tokenlib.utils;
 
-namespace TokenLib.Standard.TranslatedFromJava.com.alrilix.tokenlib.commands
+namespace com.alrilix.tokenlib.commands
 {
     public static class ThirdPartyCommands
     {
