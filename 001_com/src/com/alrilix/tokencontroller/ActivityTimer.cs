@@ -77,11 +77,9 @@ namespace com.alrilix.tokencontroller
 			this.startTime = this.getCurrentTimeMillis();
 			this.lastPaused = 0;
 
-			Action ttaskRun = new Action(this.taskRun);
-
 			if (timer != null) throw new NotSupportedException();
 			// Due time zero makes the first check run at once, then once per second.
-			timer = new Timer(state => ttaskRun(), null, TimeSpan.FromMilliseconds(0), TimeSpan.FromMilliseconds(1000));
+			timer = new Timer(state => taskRun(), null, TimeSpan.FromMilliseconds(0), TimeSpan.FromMilliseconds(1000));
 		}
 
 		private void taskRun()

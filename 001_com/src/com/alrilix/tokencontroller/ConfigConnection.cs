@@ -19,9 +19,9 @@ namespace com.alrilix.tokencontroller
 	{
 
 		/// <summary>
-		/// Thread that creates the connection
+		/// Task that creates the connection
 		/// </summary>
-		private readonly Task thread;
+		private readonly Task connectionTask;
 		private readonly string url;
 		private bool cancelled;
 		private readonly HTTPClientInterface client = Platform.getPort().getHTTPClient();
@@ -38,7 +38,7 @@ namespace com.alrilix.tokencontroller
 		{
 			this.timerTask = new ConfigConnectionTimerTask(view);
 			this.url = url.Trim();
-			thread = new Task(run);
+			connectionTask = new Task(run);
 		}
 
 		/// <summary>
@@ -46,7 +46,7 @@ namespace com.alrilix.tokencontroller
 		/// </summary>
 		public void start()
 		{
-			thread.Start();
+			connectionTask.Start();
 		}
 
 		/// <summary>

@@ -473,8 +473,8 @@ namespace com.alrilix.tokencontroller
 				int currentPinLength = Util.bytesToInt(secureStorage.getOption("PinLength"));
 				var platformTools = TokenLib.Standard.PlatformTools.Get();
 				var isBiometricsHardwareDetected  = platformTools?.GetBiometricsHelper()?.IsHardwareDetected() == true;
-				var isBiometricsDenied = getBiometricsAllowed(minLength, isBiometricsHardwareDetected);
-                secureStorage.SetBiometricsAllowed(isBiometricsDenied);
+				var isBiometricsAllowed = getBiometricsAllowed(minLength, isBiometricsHardwareDetected);
+                secureStorage.SetBiometricsAllowed(isBiometricsAllowed);
 
                 // The optional PIN prompt is shown only when no start action is pending, PIN setup
                 // was requested, no minimum length applies and no PIN is set yet. Until the user
@@ -498,13 +498,13 @@ namespace com.alrilix.tokencontroller
 			}
 		}
 
-		private bool getBiometricsAllowed(int currentPinLength, bool isBiometricsHardwareDetected)
+		private bool getBiometricsAllowed(int minPinLength, bool isBiometricsHardwareDetected)
 		{
-			// Biometrics are allowed only when the hardware is detected and either the length
-			// argument is zero or less, or no token denies biometrics.
+			// Biometrics are allowed only when the hardware is detected and either the minimum PIN
+			// length is zero or less, or no token denies biometrics.
 			var isBiometricsAllowed = isBiometricsHardwareDetected && //Cannot use biometrics at all if the hardware is not detected...
 			                          //Without a pin, or if no token denies biometrics....
-			                          (currentPinLength <= 0 
+			                          (minPinLength <= 0 
 			                           || string.IsNullOrWhiteSpace(getNamesOfTokensWithBiometricsDenied()));
 			return isBiometricsAllowed;
 		}
@@ -623,7 +623,7 @@ namespace com.alrilix.tokencontroller
 			lock (httpLock) {
 				isHttpConnectionRunning = false;
 			}
-			if (response.code == 200) {
+			if (response.code == HTTPResponse.HTTP_OK) {
 				// A 200 response is used only when storage is ready. Its body becomes the initial
 				// commands, with PIN setup requested.
 				if (SecureStorage.getInstance().getReady()) {
@@ -632,24 +632,24 @@ namespace com.alrilix.tokencontroller
 					checkForNewCommands();
 				}
 			} else {
-				// 14 is CALLBACK_STARTUP, so after the dialog the app goes through startNormally.
-				var ret = 14;
+				// After the dialog the app goes through startNormally.
+				int nextCommand = CALLBACK_STARTUP;
 				string msg;
 				switch (response.code)
 				{
-					case 401:
+					case HTTPResponse.HTTP_UNAUTHORIZED:
 						msg = Translation.t("ERROR_UNKNOWN_DEVICE");
-						view.showError(msg, "getURLSucceeded", ret);
+						view.showError(msg, "getURLSucceeded", nextCommand);
 						break;
-					case 410:
+					case HTTPResponse.HTTP_GONE:
 						msg = Translation.t("ERROR_NO_TOKENS_AVAILABLE");
 						// 410 is shown as a notice, not an error. Any other code is reported with
 						// the numeric code appended.
-						view.showNotification(msg, Translation.t("TITLE_NO_TOKENS"), ret);
+						view.showNotification(msg, Translation.t("TITLE_NO_TOKENS"), nextCommand);
 						break;
 					default:
 						msg = Translation.t("ERROR_INVALID_SERVER_RESPONSE") + " (" + response.code + ")";
-						view.showError(msg, "getURLSucceeded", ret);
+						view.showError(msg, "getURLSucceeded", nextCommand);
                         break;
 				}
 			}
@@ -660,8 +660,8 @@ namespace com.alrilix.tokencontroller
 			lock (httpLock) {
 				isHttpConnectionRunning = false;
 			}
-			// 14 is CALLBACK_STARTUP: after the message, startup runs again.
-			int nextCommand = 14;
+			// After the message, startup runs again.
+			int nextCommand = CALLBACK_STARTUP;
 
 			if (error) {
 				view.showError(reason, context, nextCommand);
@@ -790,8 +790,7 @@ namespace com.alrilix.tokencontroller
 				if (url.Length == 0) {
 					view.showOtp(Util.spacify(response.password), response.validityBegin, response.validityEnd, SecureStorage.getInstance().getToken(tokenId), false);
 				} else {
-					string url_with_password = url + response.password;
-					view.openURL(url_with_password);
+					view.openURL(url + response.password);
 				}
 			} catch (AlrilixTokenException etex) {
 				view.showError(etex.getMessage(), "doAutoOTP", CALLBACK_MAIN_MENU);
@@ -834,20 +833,20 @@ namespace com.alrilix.tokencontroller
 
 		public virtual void selectAbout()
 		{
-			var stringToFormat = new StringBuilder();
+			var aboutText = new StringBuilder();
 			// Each '/' becomes ", ", so "a/b/c" is shown as "a, b, c".
 			for (int i = 0; i < buildInfo.Length; i++)
 			{
 				if (buildInfo[i] != '/')
 				{
-					stringToFormat.Append(buildInfo[i]);
+					aboutText.Append(buildInfo[i]);
 				}
 				else
 				{
-					stringToFormat.Append(", ");
+					aboutText.Append(", ");
 				}
 			}
-			view.showAbout(stringToFormat.ToString());
+			view.showAbout(aboutText.ToString());
 		}
 
 		public virtual void deleteToken(string tokenId)
@@ -863,11 +862,11 @@ namespace com.alrilix.tokencontroller
 			
 			var platformTools = TokenLib.Standard.PlatformTools.Get();
 			var isBiometricsHardwareDetected  = platformTools?.GetBiometricsHelper()?.IsHardwareDetected() == true;
-			var currentPinLength = PinComplexity.getMinimumPinLength();
+			var minPinLength = PinComplexity.getMinimumPinLength();
 			// Biometric permission is recomputed because the deleted token may have been the one
 			// that denied biometrics.
-			var isBiometricsDenied = getBiometricsAllowed(currentPinLength, isBiometricsHardwareDetected);
-			storage.SetBiometricsAllowed(isBiometricsDenied);
+			var isBiometricsAllowed = getBiometricsAllowed(minPinLength, isBiometricsHardwareDetected);
+			storage.SetBiometricsAllowed(isBiometricsAllowed);
 			selectMainMenu();
 		}
 
@@ -987,15 +986,15 @@ namespace com.alrilix.tokencontroller
 				// Values with no case throw ArgumentException; CALLBACK_NOTHING is a deliberate
 				// no-op.
 				default:
-                        throw new System.ArgumentException(callbackType.ToString() ?? "");
+                        throw new System.ArgumentException(callbackType.ToString());
 			}
 		}
 
 		public virtual void doTokenSpecificCallback(int callbackType, string tokenId)
 		{
-			// Only CALLBACK_QUIT is handled here, and it produces an event-based code for the
+			// Only DO_AUTO_OTP is handled here, and it produces an event-based code for the
 			// given token.
-			if (CALLBACK_QUIT == callbackType) {
+			if (TokenSpecificCallback.DO_AUTO_OTP == callbackType) {
 				selectAutoOTP(tokenId);
 			}
 		}

@@ -35,23 +35,23 @@ namespace com.alrilix.tokenlib
 		/// <returns> The not-null or never-empty string describing the problem. </returns>
 		public virtual string getMessage()
 		{
-			string os = Message != null ? Message : this.GetType().Name;
+			string message = Message != null ? Message : this.GetType().Name;
 			if (cause != null)
 			{
 			  if (cause.Message != null)
 			  {
-				os = os + "\n\t- " + cause.Message;
+				message = message + "\n\t- " + cause.Message;
 			  }
 			  else if (cause.ToString() != null)
 			  {
-				os = os + "\n\t- " + cause.ToString();
+				message = message + "\n\t- " + cause.ToString();
 			  }
 			  else
 			  {
-				os = os + "\n\tthrown by " + cause.GetType().Name;
+				message = message + "\n\tthrown by " + cause.GetType().Name;
 			  }
 			}
-			return os;
+			return message;
 		}
 		/// <summary>
 		/// Includes the cause text but not the stack trace.
