@@ -18,7 +18,7 @@ namespace com.alrilix.tokenlib.crypto {
 
 		public static byte[] decrypt(byte[] encryptedData, alrilix.AESEngine cryptoEngine) {
 
-			const int blockSize = 16;
+			const int blockSize = alrilix.AESEngine.BLOCK_SIZE;
 	
 			if (encryptedData == null || cryptoEngine == null || encryptedData.Length <= blockSize) {
 				throw new CryptoException("Invalid ciphertext");
@@ -31,15 +31,15 @@ namespace com.alrilix.tokenlib.crypto {
 
 			byte[] decryptedPenultimate = cryptoEngine.decrypt(penultimateBlock);
 	
-			byte[] cipherTextWithTrunkatedLastBlock = new byte[cipherTextBlocksCount * blockSize];
-			System.Array.Copy(encryptedData, 0, cipherTextWithTrunkatedLastBlock, 0, encryptedData.Length);
+			byte[] cipherTextWithTruncatedLastBlock = new byte[cipherTextBlocksCount * blockSize];
+			System.Array.Copy(encryptedData, 0, cipherTextWithTruncatedLastBlock, 0, encryptedData.Length);
 	
-			int padLen = cipherTextWithTrunkatedLastBlock.Length - encryptedData.Length;
-			System.Array.Copy(decryptedPenultimate, blockSize - padLen, cipherTextWithTrunkatedLastBlock, cipherTextWithTrunkatedLastBlock.Length - padLen, padLen);
+			int padLen = cipherTextWithTruncatedLastBlock.Length - encryptedData.Length;
+			System.Array.Copy(decryptedPenultimate, blockSize - padLen, cipherTextWithTruncatedLastBlock, cipherTextWithTruncatedLastBlock.Length - padLen, padLen);
 
-			swapLastBlocks(cipherTextWithTrunkatedLastBlock, blockSize);
+			swapLastBlocks(cipherTextWithTruncatedLastBlock, blockSize);
 
-			byte[] tmp = cryptoEngine.decrypt(cipherTextWithTrunkatedLastBlock);
+			byte[] tmp = cryptoEngine.decrypt(cipherTextWithTruncatedLastBlock);
 			byte[] ret = null;
 			try {
 				ret = new byte[encryptedData.Length];
@@ -59,24 +59,24 @@ namespace com.alrilix.tokenlib.crypto {
 				throw new CryptoException("Invalid plaintext");
 			}
 
-			const int blockSize = 16;
+			const int blockSize = alrilix.AESEngine.BLOCK_SIZE;
 			if (plainText.Length <= blockSize) {
 				byte[] tmp = new byte[20];
 				System.Array.Copy(plainText, tmp, plainText.Length);
 				plainText = tmp;
 			}
 	
-			byte[] cipherTextWithTrunkatedLastBlock = cryptoEngine.encrypt(plainText);
+			byte[] cipherTextWithTruncatedLastBlock = cryptoEngine.encrypt(plainText);
 			byte[] ret = null;
 			try {
-				swapLastBlocks(cipherTextWithTrunkatedLastBlock, blockSize);
+				swapLastBlocks(cipherTextWithTruncatedLastBlock, blockSize);
 	
 				ret = new byte[plainText.Length];
-				System.Array.Copy(cipherTextWithTrunkatedLastBlock, 0, ret, 0, ret.Length);
+				System.Array.Copy(cipherTextWithTruncatedLastBlock, 0, ret, 0, ret.Length);
 			}
 			finally {
-				for (int i = 0; i < cipherTextWithTrunkatedLastBlock.Length; ++i) {
-					cipherTextWithTrunkatedLastBlock[i] = 0;	
+				for (int i = 0; i < cipherTextWithTruncatedLastBlock.Length; ++i) {
+					cipherTextWithTruncatedLastBlock[i] = 0;	
 				}
 			}
 			return ret;

@@ -7,13 +7,13 @@ namespace com.alrilix.tokenlib.crypto {
 
 		}
 
-		public CryptoException(string str) :
-			base(str) {
+		public CryptoException(string msg) :
+			base(msg) {
 
 		}
 
-		public CryptoException(System.Exception t) :
-			base(t) {
+		public CryptoException(System.Exception cause) :
+			base(cause) {
 
 		}
 	}

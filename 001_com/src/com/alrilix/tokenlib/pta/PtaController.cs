@@ -143,11 +143,11 @@ namespace com.alrilix.tokenlib.pta
             bool outdated = false;
             try
             {
-                byte[] temp = storage.getOption("NotificationIdOutdated");
+                byte[] outdatedValue = storage.getOption("NotificationIdOutdated");
 
-                if (temp != null)
+                if (outdatedValue != null)
                 {
-                    outdated = Util.bytesToBoolean(temp);
+                    outdated = Util.bytesToBoolean(outdatedValue);
                 }
             }
             catch (StorageProviderException_NotFound ignored)
@@ -215,8 +215,8 @@ namespace com.alrilix.tokenlib.pta
                 byte[] privateKey = cp.generatePrivateKey();
                 byte[] publicKey = cp.generatePublicKey(privateKey);
                 byte[] message = new byte[] { 0x01, 0x02, 0x03 };
-                byte[] s = cp.signChallenge(privateKey, message);
-                result.cryptoFunctional = cp.verifySignature(publicKey, message, s);
+                byte[] signature = cp.signChallenge(privateKey, message);
+                result.cryptoFunctional = cp.verifySignature(publicKey, message, signature);
             }
             catch (Exception e)
             {
@@ -285,8 +285,7 @@ namespace com.alrilix.tokenlib.pta
 
             try
             {
-                string notificationId = Util.bytesToString(storage.getOption("NotificationId"));
-                result.notificationId = notificationId;
+                result.notificationId = Util.bytesToString(storage.getOption("NotificationId"));
             }
             catch (StorageProviderException_NotFound ignored)
             {
@@ -313,8 +312,7 @@ namespace com.alrilix.tokenlib.pta
 
             try
             {
-                string platform = Util.bytesToString(storage.getOption("Platform"));
-                result.platform = platform;
+                result.platform = Util.bytesToString(storage.getOption("Platform"));
             }
             catch (StorageProviderException_NotFound ignored)
             {
@@ -341,8 +339,7 @@ namespace com.alrilix.tokenlib.pta
 
             try
             {
-                string platformVersion = Util.bytesToString(storage.getOption("PlatformVersion"));
-                result.platformVersion = platformVersion;
+                result.platformVersion = Util.bytesToString(storage.getOption("PlatformVersion"));
             }
             catch (StorageProviderException_NotFound ignored)
             {

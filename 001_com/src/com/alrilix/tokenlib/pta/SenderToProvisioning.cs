@@ -79,7 +79,7 @@ namespace com.alrilix.tokenlib.pta
 
 				builder.beginArray();
 
-                foreach (var tokenId in storageDataToSend.tokens_tokenIdToKey.Keys.Select(d => d.ToString()).ToList())
+                foreach (var tokenId in storageDataToSend.tokens_tokenIdToKey.Keys.ToList())
                 {
 					PtaPublicKeyTransferData key = storageDataToSend.tokens_tokenIdToKey[tokenId];
 

@@ -43,14 +43,14 @@ namespace com.alrilix.tokenlib.pta
 				return false;
 			}
 
-			Signature signature1 = (Signature) o;
+			Signature other = (Signature) o;
 
-            if (!tokenId.Equals(signature1.tokenId))
+            if (!tokenId.Equals(other.tokenId))
             {
                 return false;
             }
 
-            return signature.Equals(signature1.signature);
+            return signature.Equals(other.signature);
 		}
 
 		public override int GetHashCode()

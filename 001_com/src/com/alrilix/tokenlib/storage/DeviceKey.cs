@@ -25,12 +25,12 @@ namespace com.alrilix.tokenlib.storage
             return aesEngine;
         }
 
-        public static int getCheckDigit(String newPin)
+        public static int getCheckDigit(String pin)
         {
             // An empty PIN gets -1, which no Verhoeff digit can equal.
-            return newPin.Length == 0
+            return pin.Length == 0
                        ? EMPTY_PIN_CHECK_DIGIT
-                       : VerhoeffChecker.calculateCheckDigit(newPin);
+                       : VerhoeffChecker.calculateCheckDigit(pin);
         }
 
         public virtual void setEncryptionPin(String pin)

@@ -157,10 +157,10 @@ namespace com.alrilix.tokenlib.storage
 				return false;
 			}
 
-			int checkdigit2 = Util.bytesToInt(
+			int storedCheckDigit = Util.bytesToInt(
 				provider.getValue(StorageKeys.STORE_CONFIG, StorageKeys.CHECK_DIGIT));
-			int checkdigit = DeviceKey.getCheckDigit(pin);
-			if (checkdigit2 != checkdigit)
+			int pinCheckDigit = DeviceKey.getCheckDigit(pin);
+			if (storedCheckDigit != pinCheckDigit)
 			{
 				return false;
 			}
@@ -175,8 +175,7 @@ namespace com.alrilix.tokenlib.storage
 		/// </summary>
 		private static bool isNumeric(string pin)
 		{
-			string num = pin;
-			foreach(char c in num)
+			foreach(char c in pin)
 			{
 				if (c < '0' || c > '9')
 					return false;
@@ -653,9 +652,9 @@ namespace com.alrilix.tokenlib.storage
 		{
 			lock (this) {
 				List<Object> tokens = getTokens();
-				foreach(TokenInfo i in tokens)
+				foreach(TokenInfo token in tokens)
 				{
-					if(i.getTokenId().Equals(tokenId))
+					if(token.getTokenId().Equals(tokenId))
 					{
 						return true;
 					}
@@ -1091,7 +1090,7 @@ namespace com.alrilix.tokenlib.storage
 
 				// The Keys are copied to a list before iterating, so the loop does not enumerate
 				// the dictionary directly.
-				foreach(var tokenId in data.tokens_tokenIdToKey.Keys.Select(d => d.ToString()).ToList())
+				foreach(var tokenId in data.tokens_tokenIdToKey.Keys.ToList())
 				{
 					try
 					{

@@ -29,9 +29,9 @@ namespace com.alrilix.tokenlib.crypto.bouncycastle {
 		/// <summary>
 		/// Returns the block size, 16.
 		/// </summary>
-		public virtual int processBlock(byte[] __in, int inOff, byte[] __out, int outOff) {
+		public virtual int processBlock(byte[] inBuf, int inOff, byte[] outBuf, int outOff) {
 			try {
-				return engine.ProcessBlock(__in, inOff, __out, outOff);
+				return engine.ProcessBlock(inBuf, inOff, outBuf, outOff);
 			} catch (Exception e) {
 				throw new CryptoException(e.Message);
 			}

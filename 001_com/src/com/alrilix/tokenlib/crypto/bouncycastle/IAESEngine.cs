@@ -11,7 +11,7 @@ namespace com.alrilix.tokenlib.crypto.bouncycastle
         /// <summary>
         /// AES works on 16-byte blocks, so both arrays need 16 bytes available from their offsets.
         /// </summary>
-        int processBlock(byte[] __in, int inOff, byte[] __out,
+        int processBlock(byte[] inBuf, int inOff, byte[] outBuf,
             int outOff);
         // returns int A positive or zero(NB: Not the same count value as the Java crypto library returns) value - the number of bytes decrypted.<br> A negative value
         // - some error occurred - see implementations of setAndValidatePadding(byte[] in, int inOff, int len) for error codes returned.
