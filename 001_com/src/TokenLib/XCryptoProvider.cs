@@ -121,7 +121,7 @@ namespace TokenLib
         {
             byte[] unknownLengthBytes = bi.ToByteArray();
 
-            byte[] fixedLegnthBytes = new byte[32]; //has to be 32
+            byte[] fixedLengthBytes = new byte[32]; //has to be 32
             //leading 0's will be set
 
             //stripping out this bugus leading 0
@@ -156,8 +156,8 @@ namespace TokenLib
             }
 
             //copy bytes to output
-            Array.Copy(unknownLengthBytes, start, fixedLegnthBytes, fixedLegnthBytes.Length - unknownLengthBytes.Length + start, unknownLengthBytes.Length - start);
-            return fixedLegnthBytes;
+            Array.Copy(unknownLengthBytes, start, fixedLengthBytes, fixedLengthBytes.Length - unknownLengthBytes.Length + start, unknownLengthBytes.Length - start);
+            return fixedLengthBytes;
         }
 
         private static Org.BouncyCastle.Math.BigInteger privateKey_BytesToBigInteger(byte[] bytes)

@@ -63,12 +63,12 @@ namespace TokenLib
 
             // loadLocales returns the locale actually chosen, which may differ from the OS
             // language asked for.
-            string setLocale = TokenController.getInstance().loadLocales(language);
+            string chosenLocale = TokenController.getInstance().loadLocales(language);
             try
             {
                 // Only Turkish sets a specific culture; every other locale passes an empty name to
                 // the platform.
-                if (setLocale == "tr")
+                if (chosenLocale == "tr")
                 {
                     CultureInfo culture = new CultureInfo("tr");
                     platformTools.SetCulture(culture.Name);

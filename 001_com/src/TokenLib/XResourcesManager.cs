@@ -10,14 +10,12 @@ namespace TokenLib
     {
         public string readFile(string relativePath)
         {
-            ResManager resManager = new ResManager();
-            return resManager.readFile(relativePath);
+            return new ResManager().readFile(relativePath);
         }
 
         public string readSetting(string setting)
         {
-            ResManager resManager = new ResManager();
-            return resManager.readSetting(setting);
+            return new ResManager().readSetting(setting);
         }
     }
 }

@@ -48,10 +48,10 @@ namespace TokenLib.Standard
         {
             // A missing "CheckIP" defaults to "false". Convert.ToBoolean accepts only "true" or
             // "false" in any case and throws FormatException for anything else.
-            string b = SecureStorage.getInstance().getStringWithDefault(tokenId, "CheckIP", "false");
-            if (b == null)
-                throw new FormatException(b);
-            return Convert.ToBoolean(b);
+            string checkIp = SecureStorage.getInstance().getStringWithDefault(tokenId, "CheckIP", "false");
+            if (checkIp == null)
+                throw new FormatException(checkIp);
+            return Convert.ToBoolean(checkIp);
         }
 
         public void RemoveAllIpLocations()

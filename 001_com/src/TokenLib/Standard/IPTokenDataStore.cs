@@ -90,8 +90,8 @@ namespace TokenLib.Standard
         {
             // ReplaceExisting drops the old contents before writing. An interrupted write leaves a
             // partial file, which Load handles through the end-tag check.
-            IFile tempFile = WaitAsync.WaitFor(() => rootFolder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting));
-            using (Stream outputStream = WaitAsync.WaitFor(() => tempFile.OpenAsync(PCLStorage.FileAccess.ReadAndWrite)))
+            IFile file = WaitAsync.WaitFor(() => rootFolder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting));
+            using (Stream outputStream = WaitAsync.WaitFor(() => file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite)))
             {
                 var ser = new DataContractSerializer(typeof(List<String>));
                 ser.WriteObject(outputStream, loadedData);

@@ -170,30 +170,30 @@ namespace com.alrilix.tokenlib.config
             return currentTranslationName;
         }
 
-        private static void bubbleSort(String[] p_array)
+        private static void bubbleSort(String[] array)
         {
-            bool p_present;
-            String p_tmp;
-            int n = p_array.Length;
+            bool swapped;
+            String tmp;
+            int n = array.Length;
             // n shrinks by one each pass because the largest remaining item has already moved to
             // the end. The loop stops early when a pass makes no swap, so sorted input costs one
             // pass.
             while ((n = n - 1) >= 0)
             {
-                p_present = false;
+                swapped = false;
                 for (int i = 0; i < n; i++)
                 {
                     // String.CompareTo is culture-sensitive, so the order depends on the current
                     // culture rather than on ordinal code values.
-                    if ((p_array[i]).CompareTo(p_array[i + 1]) > 0)
+                    if ((array[i]).CompareTo(array[i + 1]) > 0)
                     {
-                        p_tmp = p_array[i];
-                        p_array[i] = p_array[i + 1];
-                        p_array[i + 1] = p_tmp;
-                        p_present = true;
+                        tmp = array[i];
+                        array[i] = array[i + 1];
+                        array[i + 1] = tmp;
+                        swapped = true;
                     }
                 }
-                if (!p_present)
+                if (!swapped)
                     break;
             }
         }

@@ -7,7 +7,7 @@ namespace com.alrilix.tokenlib.utils
 	using ConnectionState = com.alrilix.port.ConnectionState;
 	using Platform = com.alrilix.port.Platform;
 	using HTTPResponse = com.alrilix.port.HTTPResponse;
-	using JSONException = com.alrilix.tokenlib.commands.json.JSONParseException;
+	using JSONParseException = com.alrilix.tokenlib.commands.json.JSONParseException;
 	using JSONParser = com.alrilix.tokenlib.commands.json.JSONParser;
 
 
@@ -47,7 +47,7 @@ namespace com.alrilix.tokenlib.utils
 				new JSONParser().parse(response.body);
 				return true;
 			}
-			catch (JSONException)
+			catch (JSONParseException)
 			{
 				return false;
 			}
@@ -65,13 +65,13 @@ namespace com.alrilix.tokenlib.utils
 			// throws.
 			try
 			{
-				ConnectionState cs = Platform.getPort().getHTTPClient().getConnectionState();
-				if (cs == null)
+				ConnectionState connectionState = Platform.getPort().getHTTPClient().getConnectionState();
+				if (connectionState == null)
 				{
 					return false;
 				}
 
-				bool? loginRequired = cs.getLoginRequired();
+				bool? loginRequired = connectionState.getLoginRequired();
 				if (loginRequired == null)
 				{
 					return false;

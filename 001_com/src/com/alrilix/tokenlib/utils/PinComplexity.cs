@@ -30,12 +30,12 @@ namespace com.alrilix.tokenlib.utils
 			}
 
 			// 0 means no stored token sets a minimum, so any length is accepted.
-			int minimimumLength = getMinimumPinLength();
-			if (minimimumLength > 0)
+			int minimumLength = getMinimumPinLength();
+			if (minimumLength > 0)
 			{
-				if (pin.Length < minimimumLength)
+				if (pin.Length < minimumLength)
 				{
-					throw new PinComplexityException(Translation.t("ERROR_PIN_TOO_SHORT") + " " + minimimumLength);
+					throw new PinComplexityException(Translation.t("ERROR_PIN_TOO_SHORT") + " " + minimumLength);
 				}
 			}
 		}
@@ -59,8 +59,7 @@ namespace com.alrilix.tokenlib.utils
 					throw new FormatException(minPin);
 				}
 
-				int minimumLengthParsedFromString = Convert.ToInt32(minPin);
-				currentMinimumLength = Math.Max(currentMinimumLength, minimumLengthParsedFromString);
+				currentMinimumLength = Math.Max(currentMinimumLength, Convert.ToInt32(minPin));
 			}
 			return currentMinimumLength;
 		}

@@ -73,15 +73,15 @@ namespace com.alrilix.tokenlib.utils
 		/// </summary>
 		public static int bytesToInt(byte[] bytes, int pos)
 		{
-			int valus = 0;
+			int value = 0;
 			for (int i = 0; i < 4; i++)
 			{
 				// Big-endian: {0x00, 0x00, 0x01, 0x02} gives 258; a first byte of 0x80 or above
 				// gives a negative value. Needs pos + 4 <= bytes.Length.
-				valus = (valus << 8) + (bytes[i + pos] & 0xFF);
+				value = (value << 8) + (bytes[i + pos] & 0xFF);
 			}
 
-			return valus;
+			return value;
 		}
 
 		/// <summary>

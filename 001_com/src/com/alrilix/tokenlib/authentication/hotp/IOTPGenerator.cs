@@ -12,7 +12,7 @@ namespace com.alrilix.tokenlib.authentication.hotp
         byte[] getCounter();
         void setKeyAndCounter(byte[] counter, SecureBuffer key_sink);
 
-        void generate(byte[] installerKey, byte[] userKey, byte[] check);
+        void generate(byte[] installerKey, byte[] userKey, byte[] verificationCode);
         void deserialise(byte[] keyAndCounter);
         long getAutoOTP();
         long getResponse(byte[] challenge);

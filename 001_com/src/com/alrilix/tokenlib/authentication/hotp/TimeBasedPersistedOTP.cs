@@ -25,12 +25,12 @@ namespace com.alrilix.tokenlib.authentication.hotp
         public override TokenStatePersistencePolicy.CounterWithValidity getCounter()
         {
             int timeStep = getTimeStep();
-            long secondsSinceEpochMillis = getSecondsSinceEpoch();
+            long secondsSinceEpoch = getSecondsSinceEpoch();
 
             // With a 30 second step and 1000000095 seconds, the counter is 33333336 and the code
             // is valid from 1000000080 to 1000000110.
-            long counter = (secondsSinceEpochMillis / timeStep);
-            long validityBegin = ((secondsSinceEpochMillis / timeStep) * timeStep);
+            long counter = (secondsSinceEpoch / timeStep);
+            long validityBegin = ((secondsSinceEpoch / timeStep) * timeStep);
             long validityEnd = validityBegin + timeStep;
 
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

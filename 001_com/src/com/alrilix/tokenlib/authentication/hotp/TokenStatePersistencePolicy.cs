@@ -58,14 +58,14 @@ namespace com.alrilix.tokenlib.authentication.hotp
         /// </summary>
         public virtual int getTimeStep()
         {
-            string lengthAsString = getStringWithDefault("TimeStep", "30");
+            string timeStepAsString = getStringWithDefault("TimeStep", "30");
 
-            if (lengthAsString == null)
+            if (timeStepAsString == null)
             {
-                throw new FormatException(lengthAsString);
+                throw new FormatException(timeStepAsString);
             }
 
-            return Convert.ToInt32(lengthAsString);
+            return Convert.ToInt32(timeStepAsString);
         }
 
         public virtual string getAlgorithmType()

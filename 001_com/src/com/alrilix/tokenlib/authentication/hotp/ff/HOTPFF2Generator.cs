@@ -41,7 +41,7 @@ namespace com.alrilix.tokenlib.authentication.hotp.ff
             }
 
             // The CRC covers the counter and key together.
-            int crc = (int)(CRC16.calculate(dynamicKeyAndCounter) & 0xFFFF);
+            int crc = CRC16.calculate(dynamicKeyAndCounter) & 0xFFFF;
 
             int actual = Util.bytesToInt(verificationCode) & 0xFFFF;
             if (crc != actual)
@@ -49,7 +49,7 @@ namespace com.alrilix.tokenlib.authentication.hotp.ff
                 throw new UserKeyVerificationException("mismatched crc, got " + crc + " but expected " + actual);
             }
 
-            byte[] usedCounter = new byte[8];
+            byte[] usedCounter = new byte[counterSize];
             SecureBuffer decodedKey = SecureBuffer.startManaging(new byte[dynamicKeyAndCounter.Length - usedCounter.Length]);
             try
             {

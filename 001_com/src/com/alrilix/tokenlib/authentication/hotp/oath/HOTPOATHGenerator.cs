@@ -67,7 +67,7 @@ namespace com.alrilix.tokenlib.authentication.hotp.oath
 
             // 8 counter bytes plus a 20-byte key taken from the decrypted block.
             byte[] dynamicKeyAndCounter = new byte[28];
-            Array.Copy(installerKey, 0, dynamicKeyAndCounter, 0, 8);
+            Array.Copy(installerKey, 0, dynamicKeyAndCounter, 0, counterSize);
 
             byte[] hashedUserKey = Hashes.doSHA256(userKey);
             byte[] decryptedKey = new byte[installerKey.Length];
@@ -76,9 +76,9 @@ namespace com.alrilix.tokenlib.authentication.hotp.oath
                 AESEngine aesDecryptEngine = new AESEngine();
                 aesDecryptEngine.setKey(hashedUserKey, null);
 
-                byte[] encryptOPTKey = new byte[32];
-                Array.Copy(installerKey, 8, encryptOPTKey, 0, 32);
-                decryptedKey = aesDecryptEngine.decrypt(encryptOPTKey);
+                byte[] encryptedKey = new byte[32];
+                Array.Copy(installerKey, counterSize, encryptedKey, 0, 32);
+                decryptedKey = aesDecryptEngine.decrypt(encryptedKey);
             }
             catch(CryptoException e)
             {
@@ -87,7 +87,7 @@ namespace com.alrilix.tokenlib.authentication.hotp.oath
 
             // The CRC covers all decrypted bytes, so a wrong user key usually shows up as a
             // mismatch here rather than as an exception.
-            int crc = (int)(CRC16.calculate(decryptedKey) & 0xFFFF);
+            int crc = CRC16.calculate(decryptedKey) & 0xFFFF;
 
             // Only the low 16 bits of the verification code are compared.
             int actual = Util.bytesToInt(verificationCode) & 0xFFFF;
@@ -96,9 +96,9 @@ namespace com.alrilix.tokenlib.authentication.hotp.oath
                 throw new UserKeyVerificationException("mismatched crc, got " + crc + " but expected " + actual);
             }
 
-            Array.Copy(decryptedKey, 0, dynamicKeyAndCounter, 8, 20);
+            Array.Copy(decryptedKey, 0, dynamicKeyAndCounter, counterSize, 20);
 
-            byte[] usedCounter = new byte[8];
+            byte[] usedCounter = new byte[counterSize];
             SecureBuffer decodedKey = SecureBuffer.startManaging(new byte[dynamicKeyAndCounter.Length - usedCounter.Length]);
 
             Array.Copy(dynamicKeyAndCounter, 0, usedCounter, 0, usedCounter.Length);
