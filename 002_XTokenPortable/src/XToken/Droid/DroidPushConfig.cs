@@ -12,8 +12,8 @@ namespace XToken.Droid {
             // Runs on a worker thread; an exception from the token request stays inside the task
             // and is never rethrown here.
             Task.Run(async () => {
-                var firebaseToken = await Firebase.Iid.FirebaseInstanceId.Instance.GetInstanceId().AsAsync<Firebase.Iid.IInstanceIdResult>();
-                Update(firebaseToken.Token);
+                var instanceIdResult = await Firebase.Iid.FirebaseInstanceId.Instance.GetInstanceId().AsAsync<Firebase.Iid.IInstanceIdResult>();
+                Update(instanceIdResult.Token);
             });
         }
 

@@ -71,7 +71,7 @@ namespace XToken.Droid.Push
 
             var challenge = new PtaChallengeData();
             // If the challenge cannot be loaded, no notification is posted.
-            if (!challenge.load(key.ToString(), keyHandle.ToString(), false, null))
+            if (!challenge.load(key, keyHandle, false, null))
             {
                 return;
             }
@@ -129,10 +129,9 @@ namespace XToken.Droid.Push
             TurnScreenOn();
         }
 
-        public override void OnNewToken(string p0)
+        public override void OnNewToken(string token)
         {
-            DroidPushConfig config = new DroidPushConfig();
-            config.Update(p0);
+            new DroidPushConfig().Update(token);
         }
 
         private bool IsDuplicate(RemoteMessage message)
@@ -147,8 +146,8 @@ namespace XToken.Droid.Push
             // Now is truncated to whole seconds before conversion to milliseconds. The window is
             // 600000 ms, so with now = 1700000000000, entries below 1699999400000 are removed.
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds() * 1000L;
-            int minutes_10 = 10 * 60 * 1000;
-            alreadyHandledMessageTimes.RemoveAll(time => time < now - minutes_10);
+            int tenMinutesMillis = 10 * 60 * 1000;
+            alreadyHandledMessageTimes.RemoveAll(time => time < now - tenMinutesMillis);
 
             alreadyHandledMessageTimes.Add(message.SentTime);
 
