@@ -61,7 +61,7 @@ namespace XToken.Droid
 
             valid = true;
 
-            if ((int)Build.VERSION.SdkInt >= 21) {
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop) {
                 // Status bar colouring needs API 21 or later; on older devices the theme default
                 // stays.
                 Window.SetStatusBarColor(ThemeHelper.getInstance().SystemBarBackgroundColor.ToAndroid());
@@ -100,7 +100,7 @@ namespace XToken.Droid
                                 .AddOnSuccessListener(new AppInvitationSuccessListener(_app))
                                 .AddOnFailureListener(new AppInvitationFailureListener());
 
-            if ((int)Build.VERSION.SdkInt >= 19)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
             {
                 // Layout stays left-to-right even under right-to-left locales; the property exists
                 // only from API 19.

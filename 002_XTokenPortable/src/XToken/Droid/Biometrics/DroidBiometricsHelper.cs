@@ -54,7 +54,7 @@ namespace XToken.Droid.Biometrics
             try
             {
                 // FingerprintManager exists from API 23 (M). On older versions this returns null.
-                if ((int)Build.VERSION.SdkInt < (int)BuildVersionCodes.M)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.M)
                 {
                     return null;
                 }
@@ -234,7 +234,7 @@ namespace XToken.Droid.Biometrics
             {
                 try
                 {
-                    if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.M)
+                    if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                     {
                         isHardwareDetected = fingerprintManager.IsHardwareDetected;
                     }
