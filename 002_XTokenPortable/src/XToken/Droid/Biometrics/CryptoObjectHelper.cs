@@ -269,10 +269,10 @@ namespace XToken.Droid.Biometrics
             {
                 // Encoding.Default is also used in TryDecrypt. Both sides must use the same
                 // encoding for the PIN to come back unchanged.
-                byte[] pinBytes = cipher.DoFinal(System.Text.Encoding.Default.GetBytes(pin));
+                byte[] encryptedPin = cipher.DoFinal(System.Text.Encoding.Default.GetBytes(pin));
                 byte[] iv = cipher.GetIV();
                 TokenLib.Logger.Log(TAG + ".TryEncrypt: Succeeded");
-                return new ValueTuple<byte[], byte[]>(pinBytes, iv);
+                return new ValueTuple<byte[], byte[]>(encryptedPin, iv);
             }
             catch (BadPaddingException e)
             {
@@ -291,13 +291,13 @@ namespace XToken.Droid.Biometrics
             }
         }
 
-        public static String TryDecrypt(byte[] pinBytes, Cipher cipher)
+        public static String TryDecrypt(byte[] encryptedPin, Cipher cipher)
         {
             try
             {
-                byte[] data = cipher.DoFinal(pinBytes);
+                byte[] decryptedBytes = cipher.DoFinal(encryptedPin);
                 TokenLib.Logger.Log(TAG + ".TryDecrypt: Succeeded");
-                return System.Text.Encoding.Default.GetString(data);
+                return System.Text.Encoding.Default.GetString(decryptedBytes);
             }
             catch (BadPaddingException e)
             {

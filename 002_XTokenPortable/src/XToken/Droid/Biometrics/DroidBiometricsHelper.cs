@@ -58,8 +58,7 @@ namespace XToken.Droid.Biometrics
                 {
                     return null;
                 }
-                var fingerprintManager = (FingerprintManager)context.GetSystemService(Context.FingerprintService);
-                return fingerprintManager;
+                return (FingerprintManager)context.GetSystemService(Context.FingerprintService);
             }
             catch (Exception ex)
             {
@@ -143,11 +142,11 @@ namespace XToken.Droid.Biometrics
 
         private void EncryptAndSave(String pin, Cipher cipher, bool showMainPage)
         {
-            var (pinBytes, iv) = CryptoObjectHelper.TryEncrypt(pin, cipher);
+            var (encryptedPin, iv) = CryptoObjectHelper.TryEncrypt(pin, cipher);
             SecureStorage ss = SecureStorage.getInstance();
             // Ciphertext and IV are stored together. Decryption needs both from the same
             // encryption.
-            ss.SetSecuredBiometricsPinData(pinBytes);
+            ss.SetSecuredBiometricsPinData(encryptedPin);
             ss.SetSecuredBiometricsPinIv(iv);
             ss.SetBiometricsSet(true);
             PlatformTools.Get().ShowToast(Translation.t("BIOMETRICS_MESSAGE_SET"), false, true);
@@ -181,8 +180,7 @@ namespace XToken.Droid.Biometrics
                 {
                     try
                     {
-                        String decryptedPin = CryptoObjectHelper.TryDecrypt(data, cipher);
-                        biometricsResult.Pin = decryptedPin;
+                        biometricsResult.Pin = CryptoObjectHelper.TryDecrypt(data, cipher);
                         biometricsResult.Result = BiometricsResults.Success;
                         signal.Release();
                     }
