@@ -133,28 +133,28 @@ namespace XToken.Droid
                 object resLock = new object();
 
                 // Ping.Send runs on its own thread so the caller waits at most the join timeout.
-                var t = new Java.Lang.Thread(() =>
+                var pingThread = new Java.Lang.Thread(() =>
                 {
                     // Ping.send nema Interrupt(), preto v threade a nasledne ho preroosujeme
                     try
                     {
-                        var res1 = ping.Send(hostName, timeoutMillis);
+                        var reply = ping.Send(hostName, timeoutMillis);
                         lock (resLock)
                         {
                             // The result is written under a lock, because the caller reads it
                             // while the worker may still finish late.
-                            res = res1;
+                            res = reply;
                         }
                     }
                     catch { }
                 });
-                t.Start();
-                t.Join(timeoutMillis);
+                pingThread.Start();
+                pingThread.Join(timeoutMillis);
 
                 // AbortThreadBeforeFinallyBlocks? nedostupne
                 // Inak skoro urcite prejde i tu (ak bol abort z exceptionu, a nie return)
                 // Inak ak by spustil finally blok, tak nabehnutie AbortThreadBeforeFinallyBlocks by failovalo (exception)
-                t.Interrupt();
+                pingThread.Interrupt();
 
                 lock (resLock)
                 {
@@ -243,11 +243,11 @@ namespace XToken.Droid
         {
             // Input is epoch seconds; java.util.Date expects milliseconds, so 1700000000 becomes
             // 1700000000000.
-            long ticks = timeInEpoch * 1000L;
+            long epochMillis = timeInEpoch * 1000L;
 
             Java.Text.DateFormat dateFormat = Android.Text.Format.DateFormat.GetDateFormat(Application.Context);
             Java.Text.DateFormat timeFormat = Android.Text.Format.DateFormat.GetTimeFormat(Application.Context);
-            using(var date = new Java.Util.Date(ticks))
+            using(var date = new Java.Util.Date(epochMillis))
             {
                 var timeStr = timeFormat.Format(date);
                 return dateFormat.Format(date) + " " + timeStr;
@@ -458,8 +458,8 @@ namespace XToken.Droid
                 if (Build.VERSION.SdkInt < BuildVersionCodes.M) // Android 5.1 a nizsie - iny sposob spracovania povoleni, nepytame sa usera, z manifestu to pojde
                 {
                     // pytame sa na povolenia
-                    CustomScanPage cSPage = new CustomScanPage(new CustomScanPageViewModel());
-                    currentPage.Navigation.PushAsync(cSPage);
+                    CustomScanPage scanPage = new CustomScanPage(new CustomScanPageViewModel());
+                    currentPage.Navigation.PushAsync(scanPage);
                     return;
                 }
 
@@ -471,8 +471,8 @@ namespace XToken.Droid
                 if (currentActivity.CheckSelfPermission(androidCameraPermission) == Android.Content.PM.Permission.Granted)
                 {
                     // pytame sa na povolenia
-                    CustomScanPage cSPage = new CustomScanPage(new CustomScanPageViewModel());
-                    currentPage.Navigation.PushAsync(cSPage);
+                    CustomScanPage scanPage = new CustomScanPage(new CustomScanPageViewModel());
+                    currentPage.Navigation.PushAsync(scanPage);
                     return;
                 }
 
