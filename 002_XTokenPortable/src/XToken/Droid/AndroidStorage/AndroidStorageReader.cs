@@ -105,74 +105,72 @@ namespace XToken.Droid.AndroidStorage
 
         private Dictionary<String, Byte[]> read(String fileName)
         {
-            if (String.IsNullOrEmpty(fileName) || String.IsNullOrEmpty(fileName))
+            if (String.IsNullOrEmpty(fileName))
             {
                 throw new ArgumentException();
             }
 
-            var buffer = File.ReadAllBytes(fileName);
             Dictionary<String, Byte[]> dict = new Dictionary<string, byte[]>();
-            dict = new Dictionary<string, byte[]>();
-            ByteBuffer _buffer = new ByteBuffer(buffer);
+            ByteBuffer buffer = new ByteBuffer(File.ReadAllBytes(fileName));
 
             // Read header
-            if (_buffer.getShort() != SERIALIZED_DATA_MAGIC)
+            if (buffer.getShort() != SERIALIZED_DATA_MAGIC)
             {
                 throw new AndroidStorageException("Invalid file");
             }
 
-            if (_buffer.getShort() != SERIALIZED_DATA_VERSION)
+            if (buffer.getShort() != SERIALIZED_DATA_VERSION)
             {
                 throw new AndroidStorageException("Invalid version");
             }
 
             // Checks run in stream order, and each get advances the cursor, so a check cannot be
             // moved or skipped without misaligning every later read.
-            if (_buffer.getByte() != TC_OBJECT)
+            if (buffer.getByte() != TC_OBJECT)
             {
                 throw new AndroidStorageException("Invalid data");
             }
 
             // Read class info
-            if (_buffer.getByte() != TC_CLASSDESC)
+            if (buffer.getByte() != TC_CLASSDESC)
             {
                 throw new AndroidStorageException("Missing class description");
             }
-            if (!_buffer.getString().Equals(ALRILIX_STORAGE_CONTENT_CLASS_NAME))
+            if (!buffer.getString().Equals(ALRILIX_STORAGE_CONTENT_CLASS_NAME))
             {
                 throw new AndroidStorageException("Invalid class name");
             }
-            if (_buffer.getLong() != ALRILIX_STORAGE_CONTENT_UID)
+            if (buffer.getLong() != ALRILIX_STORAGE_CONTENT_UID)
             {
                 throw new AndroidStorageException("Invalid class UID");
             }
             // The flags byte must be exactly 0x08 + 0x04 = 0x0C, with no other flag bits set.
-            if (_buffer.getByte() != SC_BLOCK_DATA + SC_EXTERNALIZABLE)
+            if (buffer.getByte() != SC_BLOCK_DATA + SC_EXTERNALIZABLE)
             {
                 throw new AndroidStorageException("Invalid serialization type");
             }
             // Ignoring number of fields as it is zero
-            _buffer.getShort();
-            if (_buffer.getByte() != TC_ENDBLOCKDATA)
+            buffer.getShort();
+            if (buffer.getByte() != TC_ENDBLOCKDATA)
             {
                 throw new AndroidStorageException("Missing end-block");
             }
-            if (_buffer.getByte() != TC_NULL)
+            if (buffer.getByte() != TC_NULL)
             {
                 throw new AndroidStorageException("Super class is not allowed");
             }
 
             // Read block data
-            Byte t = _buffer.getByte();
+            Byte blockDataType = buffer.getByte();
             // The block length is read only to move past it; the record count that follows is
             // trusted instead.
-            if (t == TC_BLOCKDATALONG)
+            if (blockDataType == TC_BLOCKDATALONG)
             {
-                _buffer.getInt(); // block data size - ignored
+                buffer.getInt(); // block data size - ignored
             }
-            else if (t == TC_BLOCKDATA)
+            else if (blockDataType == TC_BLOCKDATA)
             {
-                _buffer.getByte(); // block data size - ignored
+                buffer.getByte(); // block data size - ignored
             }
             else
             {
@@ -180,18 +178,18 @@ namespace XToken.Droid.AndroidStorage
             }
 
             // Read map size
-            UInt32 count = _buffer.getInt();
+            UInt32 count = buffer.getInt();
             // Each record is next-ID (4 bytes), version (4), key string, value length (4), then
             // the value bytes. A duplicate key throws from Add.
             while (count-- > 0)
             {
-                _buffer.getInt(); // Ignore next record ID
-                _buffer.getInt(); // Ignore record version
+                buffer.getInt(); // Ignore next record ID
+                buffer.getInt(); // Ignore record version
 
-                String key = _buffer.getString();
-                UInt32 len = _buffer.getInt();
+                String key = buffer.getString();
+                UInt32 len = buffer.getInt();
                 // A length beyond the end of the data makes Array.Copy throw.
-                Byte[] value = _buffer.getBytes(len);
+                Byte[] value = buffer.getBytes(len);
                 dict.Add(key, value);
             }
 
