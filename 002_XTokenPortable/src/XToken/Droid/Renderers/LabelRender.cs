@@ -45,20 +45,20 @@ namespace XToken.Droid.Renderers
                 case MotionEventActions.Down:
                     foreach (var item in Element.GestureRecognizers.Where(x => x.GetType() == typeof(PressedGestureRecognizer)))
                     {
-                        var tapCommand = item as PressedGestureRecognizer;
-                        if (tapCommand != null && tapCommand.Command != null)
+                        var recognizer = item as PressedGestureRecognizer;
+                        if (recognizer != null && recognizer.Command != null)
                         {
-                            tapCommand.Command.Execute(tapCommand.CommandParameter);
+                            recognizer.Command.Execute(recognizer.CommandParameter);
                         }
                     }
                     break;
                 case MotionEventActions.Up:
                     foreach (var item in Element.GestureRecognizers.Where(x => x.GetType() == typeof(ReleasedGestureRecognizer)))
                     {
-                        var tapCommand = item as ReleasedGestureRecognizer;
-                        if (tapCommand != null && tapCommand.Command != null)
+                        var recognizer = item as ReleasedGestureRecognizer;
+                        if (recognizer != null && recognizer.Command != null)
                         {
-                            tapCommand.Command.Execute(tapCommand.CommandParameter);
+                            recognizer.Command.Execute(recognizer.CommandParameter);
                         }
                     }
                     break;
