@@ -12,13 +12,13 @@ namespace XTokenPortable
     /// </summary>
     public class ALRILIXNavigationPage : NavigationPage
     {
-        private HomePage hp;
+        private HomePage homePage;
         public ALRILIXNavigationPage(HomePageViewModel homeVM)
             : base(new HomePage (homeVM))
         {
             // Right after the base constructor the root HomePage is the only page, so CurrentPage
             // is that page.
-            hp = CurrentPage as HomePage;
+            homePage = CurrentPage as HomePage;
 
             // themes (do not change by data binding)
             this.BarTextColor = Color.White;
@@ -30,7 +30,7 @@ namespace XTokenPortable
 
         public HomePage GetHomePage()
         {
-            return hp;
+            return homePage;
         }
 
         public async Task ShowMainMenu(bool animated = true)
@@ -45,7 +45,7 @@ namespace XTokenPortable
 
         public void UpdateLanguage()
         {
-            hp.UpdateLanguage ();
+            homePage.UpdateLanguage ();
         }
 
         /// <summary>
@@ -61,9 +61,9 @@ namespace XTokenPortable
                 // returned without popping.
                 while (Navigation.ModalStack.Count != 0)
                 {
-                    var p = CastPageTo<T>(Navigation.ModalStack[Navigation.ModalStack.Count - 1]);
-                    if (p != null)
-                        return p;
+                    var modalMatch = CastPageTo<T>(Navigation.ModalStack[Navigation.ModalStack.Count - 1]);
+                    if (modalMatch != null)
+                        return modalMatch;
                     await Navigation.PopModalAsync(animated);
                 }
             }
@@ -73,13 +73,13 @@ namespace XTokenPortable
             {
                 while (true)
                 {
-                    var o = CurrentPage as T;
-                    if (o != null)
-                        return o;
-                    Page o2 = await Navigation.PopAsync(animated);
+                    var match = CurrentPage as T;
+                    if (match != null)
+                        return match;
+                    Page poppedPage = await Navigation.PopAsync(animated);
                     // A null result or an unchanged CurrentPage means the root was reached without
                     // finding T, so null is returned.
-                    if (o2 == null || (object)o2 == (object)CurrentPage)
+                    if (poppedPage == null || poppedPage == CurrentPage)
                         break;
                 }
             }
@@ -93,16 +93,16 @@ namespace XTokenPortable
         /// </summary>
         T CastPageTo<T>(Page page) where T : class
         {
-            var p2 = page as T;
-            if (p2 != null)
-                return p2;
+            var match = page as T;
+            if (match != null)
+                return match;
 
-            var np = page as NavigationPage;
-            if (np != null)
+            var navigationPage = page as NavigationPage;
+            if (navigationPage != null)
             {
-                var p = np.CurrentPage as T;
-                if (p != null)
-                    return p;
+                var currentMatch = navigationPage.CurrentPage as T;
+                if (currentMatch != null)
+                    return currentMatch;
             }
 
             return default(T);

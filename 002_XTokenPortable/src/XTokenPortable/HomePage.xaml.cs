@@ -67,11 +67,11 @@ namespace XTokenPortable
                             // and indexes past its end are skipped.
                             if (otpControls.Count > i)
                             {
-                                HomePageOtp c = otpControls[i];
+                                HomePageOtp otpControl = otpControls[i];
 
-                                if (c.IsAutoChanging())
+                                if (otpControl.IsAutoChanging())
                                 {
-                                    if (c.NeedsNewOtp())
+                                    if (otpControl.NeedsNewOtp())
                                     {
                                         // Asks the controller for a fresh code for token i. The
                                         // answer arrives through ShowOtpCallback, which matches
@@ -80,7 +80,7 @@ namespace XTokenPortable
                                     }
                                     else
                                     {
-                                        c.RefreshOTPDisplay();
+                                        otpControl.RefreshOTPDisplay();
                                     }
                                 }
                             }
@@ -154,12 +154,12 @@ namespace XTokenPortable
 
         public void Refresh()
         {
-            StackLayout vsl = new StackLayout();
-            vsl.SetBinding(StackLayout.BackgroundColorProperty, new Binding("Theme.BackgroundColor"));
-            vsl.VerticalOptions = LayoutOptions.Start;
-            vsl.HorizontalOptions = LayoutOptions.Fill;
-            vsl.Spacing = 10;
-            vsl.Padding = 10;
+            StackLayout tokenListLayout = new StackLayout();
+            tokenListLayout.SetBinding(StackLayout.BackgroundColorProperty, new Binding("Theme.BackgroundColor"));
+            tokenListLayout.VerticalOptions = LayoutOptions.Start;
+            tokenListLayout.HorizontalOptions = LayoutOptions.Fill;
+            tokenListLayout.Spacing = 10;
+            tokenListLayout.Padding = 10;
 
             otpControls = new List<HomePageOtp>();
 
@@ -183,10 +183,10 @@ namespace XTokenPortable
                 {
                     // The running index matches each control's position in TokenList, which the
                     // timer loop relies on when it calls selectToken(i).
-                    HomePageOtp lhpo = new HomePageOtp(t, i++, this);
+                    HomePageOtp otpControl = new HomePageOtp(t, i++, this);
 
-                    vsl.Children.Add(lhpo);
-                    otpControls.Add(lhpo);
+                    tokenListLayout.Children.Add(otpControl);
+                    otpControls.Add(otpControl);
                 }
 
                 wrapper_noAccounts.IsVisible = false;
@@ -200,7 +200,7 @@ namespace XTokenPortable
 
             // The list content is replaced as a whole, and the old controls are dropped along with
             // the old otpControls list.
-            scrollTokenList.Content = vsl;
+            scrollTokenList.Content = tokenListLayout;
         }
 
         public void ShowOtpCallback(string otpString, DateTime? validityBegin, DateTime? validityEnd, string tokenId, bool refreshOnly)
@@ -212,17 +212,17 @@ namespace XTokenPortable
             // not yet been rebuilt.
             if (index != null && otpControls.Count > index)
             {
-                HomePageOtp c = otpControls[(int)index];
+                HomePageOtp otpControl = otpControls[(int)index];
 
-                c.SetOtpData(otpString, validityBegin, validityEnd);
+                otpControl.SetOtpData(otpString, validityBegin, validityEnd);
 
                 // refresh displayed OTP
-                if (c.IsAutoChanging()) { c.RefreshOTPDisplay(); }
+                if (otpControl.IsAutoChanging()) { otpControl.RefreshOTPDisplay(); }
 
                 // show otp in home if not refreshing only
                 if (!refreshOnly)
                 {
-                    c.ShowOTP();
+                    otpControl.ShowOTP();
                 }
             }
         }

@@ -53,7 +53,7 @@ namespace XTokenPortable
         private List<Image> menuImages = new List<Image>();
         private List<StackLayout> menuButtons = new List<StackLayout>();
         private IPlatformTools platformTools;
-        private HomePage hp;
+        private HomePage homePage;
         /// <summary>
         /// Both null means the OTP does not auto-change; IsAutoChanging and RefreshOTPDisplay
         /// depend on this.
@@ -73,10 +73,10 @@ namespace XTokenPortable
         /// </summary>
         /// <param name="token"></param>
         /// <param name="index"></param>
-        /// <param name="hp"></param>
-        public HomePageOtp(Token token, int index, HomePage hp)
+        /// <param name="homePage"></param>
+        public HomePageOtp(Token token, int index, HomePage homePage)
         {
-            this.hp = hp;
+            this.homePage = homePage;
             platformTools = DependencyService.Get<IPlatformTools>();
             tokenIndex = index;
 
@@ -339,7 +339,7 @@ namespace XTokenPortable
                 {
                     // Remove token
                     if (!SecureStorage.getInstance().isLocked())
-                        hp.Remove((BindingContext as Token).Id);
+                        homePage.Remove((BindingContext as Token).Id);
                 };
             });
         }
