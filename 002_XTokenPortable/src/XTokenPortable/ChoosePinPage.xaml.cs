@@ -55,7 +55,7 @@ namespace XTokenPortable
         void OnSubmit(object sender, EventArgs e)
         {
             string newPin = NewPinEntry.Text ?? "";
-            string pin = ConfirmPinEntry.Text ?? "";
+            string confirmPin = ConfirmPinEntry.Text ?? "";
 
             // Only the first entry is checked here; whether the two entries match is left to
             // createNewStorage or doChangePin, which get both values.
@@ -70,17 +70,17 @@ namespace XTokenPortable
             ConfirmPinEntry.Text = "";
 
             bool success;
-            // temporaryUnlock is false only when creating a new store and the biometrics dialog
-            // will be shown; a PIN change always asks for a temporary unlock.
-            bool temporaryUnlock = !model.CreateNewStorage || !model.ShowUseBiometricsDialog();
+            // selectMainMenu is false only when creating a new store and the biometrics dialog
+            // will be shown, so no main menu follows the call; a PIN change always goes on to it.
+            bool selectMainMenu = !model.CreateNewStorage || !model.ShowUseBiometricsDialog();
 
             if (model.CreateNewStorage)
             {
-                success = TokenController.getInstance().createNewStorage(newPin, pin, temporaryUnlock);
+                success = TokenController.getInstance().createNewStorage(newPin, confirmPin, selectMainMenu);
             }
             else
             {
-                success = TokenController.getInstance().doChangePin(newPin, pin, temporaryUnlock);
+                success = TokenController.getInstance().doChangePin(newPin, confirmPin, selectMainMenu);
             }
 
             // Read before the reset below, so the later branches still see whether biometrics were
@@ -153,7 +153,7 @@ namespace XTokenPortable
                     }
                     else
                     {
-                        SetBiometricsSetToFalseIfNeeded();
+                        SetBiometricsSetToFalse();
                     }
                 }
 #pragma warning disable CS0168 // Variable is declared but never used
@@ -216,11 +216,11 @@ namespace XTokenPortable
                 }
             else if (success && !model.CreateNewStorage)
             {
-                SetBiometricsSetToFalseIfNeeded();
+                SetBiometricsSetToFalse();
             }
         }
 
-        private static void SetBiometricsSetToFalseIfNeeded()
+        private static void SetBiometricsSetToFalse()
         {
             // if biometrics unavailable on device or never set need reset
             SecureStorage.getInstance().SetBiometricsSet(false);
@@ -255,8 +255,9 @@ namespace XTokenPortable
         void Back(Action defaultAction)
         {
             // While a new store is being created, going back does not pop the page.
-            // createNewStorage with two empty PINs and a temporary unlock restores the previous
-            // store, and navigation is left to that call.
+            // createNewStorage with two empty PINs and selectMainMenu true restores the previous
+            // store and goes on to the main menu (or the selected token), so navigation is left
+            // to that call.
             if (model.CreateNewStorage)
             {
                 // resume previous storage
