@@ -257,11 +257,11 @@ public class App : Xamarin.Forms.Application
 		{
 			Logger.Log("push, HandlePushApprove");
 
-			IPlatformTools platform = PlatformTools.Get();
+			IPlatformTools platformTools = PlatformTools.Get();
 
-			if (new EulaCommon(platform.GetRootPath()).ShouldShowEula())
+			if (new EulaCommon(platformTools.GetRootPath()).ShouldShowEula())
 			{
-				platform.GetPushConfig().Update();
+				platformTools.GetPushConfig().Update();
 				return;
 			}
 
@@ -279,7 +279,7 @@ public class App : Xamarin.Forms.Application
 			{
 				if (closeAppAfterPush)
 				{
-					platform.CloseApp();
+					platformTools.CloseApp();
 				}
 				return;
 			}
@@ -366,9 +366,9 @@ public class App : Xamarin.Forms.Application
 
 			if (url == null)
 			{
-				foreach (string https in new string[]{"https", "http"})
+				foreach (string webScheme in new string[]{"https", "http"})
 				{
-					string scheme = https + "://";
+					string scheme = webScheme + "://";
 					if (receivedUrl.ToLowerInvariant().StartsWith(scheme))
 					{
 						url = translateToActivationUrl(receivedUrl.Substring(scheme.Length));
@@ -379,11 +379,11 @@ public class App : Xamarin.Forms.Application
 
 			if (url == null)
 			{
-				Theme t = Theme.getInstance();
+				Theme theme = Theme.getInstance();
 
-				foreach (string alrilix in new string[]{t.getString("URL_SCHEME"), t.getString("URL_SCHEME2")})
+				foreach (string customScheme in new string[]{theme.getString("URL_SCHEME"), theme.getString("URL_SCHEME2")})
 				{
-					string scheme = alrilix + "://";
+					string scheme = customScheme + "://";
 					
 					if (receivedUrl.ToLowerInvariant().StartsWith(scheme))
 					{
@@ -403,17 +403,17 @@ public class App : Xamarin.Forms.Application
 
 		private bool TryAddExternalToken(string text)
 		{
-			string gaString;
+			string command;
 			try
 			{
-				gaString = com.alrilix.tokenlib.commands.ThirdPartyCommands.GAUrlToAlrilixCommand(text);
+				command = com.alrilix.tokenlib.commands.ThirdPartyCommands.GAUrlToAlrilixCommand(text);
 			}
 			catch (Exception)
 			{
 			  return false;
 			}
 
-		  HTTPResponse byCloud = new HTTPResponse(200, gaString);
+		  HTTPResponse byCloud = new HTTPResponse(200, command);
 			TokenController.getInstance().getURLSucceeded(byCloud, null);
 			return true;
 		}

@@ -74,8 +74,8 @@ namespace XTokenPortable
             // signs immediately.
             if(SecureStorage.getInstance().getPinRequired())
             {
-                IPChecker ipc = new IPChecker(platformTools.GetRootPath());
-                if(!ipc.KnownIp(ptaData.tokenID, ptaData.ipAddress))
+                IPChecker ipChecker = new IPChecker(platformTools.GetRootPath());
+                if(!ipChecker.KnownIp(ptaData.tokenID, ptaData.ipAddress))
                 {
                     ShowIpConfirmDialog();
                     return;
@@ -98,8 +98,8 @@ namespace XTokenPortable
                     // "Approve" stores the address so later requests from it skip this dialog;
                     // "approve once" signs without storing it, and cancel does nothing and leaves
                     // the buttons active.
-                    IPChecker ipc = new IPChecker(platformTools.GetRootPath());
-                    ipc.SaveIp(ptaData.ipAddress);
+                    IPChecker ipChecker = new IPChecker(platformTools.GetRootPath());
+                    ipChecker.SaveIp(ptaData.ipAddress);
                     AcceptPush();
                 },
                 () =>

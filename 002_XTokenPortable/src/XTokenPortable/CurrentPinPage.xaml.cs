@@ -263,7 +263,7 @@ namespace XTokenPortable
         {
             if (TokenController.getInstance().verifyPin(pin ?? "", false))
             {
-                IPlatformTools platform = TokenLib.Standard.PlatformTools.Get();
+                IPlatformTools platformTools = TokenLib.Standard.PlatformTools.Get();
                 var helper = TokenLib.Standard.PlatformTools.Get().GetBiometricsHelper();
                 string title;
                 // A model error means biometrics cannot be offered. The flag is cleared, the
@@ -314,7 +314,7 @@ namespace XTokenPortable
                     TokenController.getInstance().showNotification(sb.ToString(), title, 4);
                     return;
                 }
-                platform.ShowDialog(title, sb.ToString(), Translation.t("MENU_ENABLE"), Translation.t("MENU_NO"), (answer) =>
+                platformTools.ShowDialog(title, sb.ToString(), Translation.t("MENU_ENABLE"), Translation.t("MENU_NO"), (answer) =>
                 {
                     if (answer)
                     {

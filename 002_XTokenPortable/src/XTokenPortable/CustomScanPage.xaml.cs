@@ -52,7 +52,7 @@ namespace XTokenPortable
         /// Vendor activation links are tried first, then third-party links. Anything else closes
         /// the page and reports a bad link.
         /// </summary>
-        private void QRCode(string text)
+        private void HandleScannedText(string text)
         {
             if (tryHandleAlrilixActivationLink(text)) return;
             if (tryHandleGA(text)) return;
@@ -158,7 +158,7 @@ namespace XTokenPortable
 
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        QRCode(result.Text);
+                        HandleScannedText(result.Text);
                         return;
                     });
                 });

@@ -222,7 +222,7 @@ namespace XTokenPortable
         /// This never throws. A missing converter yields an empty entry and a failed read yields
         /// its message, so the report is still built.
         /// </summary>
-        string GetStrorageMigrationError ()
+        string GetStorageMigrationError ()
         {
             try
             {
@@ -242,37 +242,37 @@ namespace XTokenPortable
         {
             // This runs off the UI thread. Only the finished string is handed to the main thread.
             var state = PtaState.Collect ();
-            var lb = "\r\n"; // force CRLF line breaks
+            var lineBreak = "\r\n"; // force CRLF line breaks
 
             var sb = new StringBuilder ();
-            sb.Append ("ALRILIX debug info:" + lb);
-            sb.AppendFormat ("platform: {0}" +lb, state.platform);
-            sb.AppendFormat ("platform version: {0}" + lb, state.platformVersion);
+            sb.Append ("ALRILIX debug info:" + lineBreak);
+            sb.AppendFormat ("platform: {0}" +lineBreak, state.platform);
+            sb.AppendFormat ("platform version: {0}" + lineBreak, state.platformVersion);
             // StrToStr runs first so ToOneLine never receives null. ToOneLine keeps the entry on
             // one report line, e.g. "1.2\n(beta)" becomes "1.2 (beta)".
-            sb.AppendFormat ("app version: {0}" + lb, ToOneLine (StrToStr (state.tokenLibPtaState.appVersion)));
+            sb.AppendFormat ("app version: {0}" + lineBreak, ToOneLine (StrToStr (state.tokenLibPtaState.appVersion)));
             // Nullable flags are printed as "?" when unknown, so an unknown state is not shown as
             // False.
-            sb.AppendFormat ("network (connected/login required): {0}/{1}" + lb, BoolToStr (state.tokenLibPtaState.networkConnected), BoolToStr (state.tokenLibPtaState.networkLoginRequired));
-            sb.AppendFormat ("default provisioning (resolve result): {0}" + lb, state.provisioningDefault_resolveResult);
-            sb.AppendFormat ("default provisioning (ping): {0}" + lb, BoolToStr (state.provisioningDefault_canPing));
-            sb.AppendFormat ("current provisioning (known): {0}" + lb, state.provisioningCurrent_known);
-            sb.AppendFormat ("current provisioning (resolve result): {0}" + lb, state.provisioningCurrent_resolveResult);
-            sb.AppendFormat ("current provisioning (ping): {0}" + lb, BoolToStr (state.provisioningCurrent_canPing));
-            sb.AppendFormat ("crypto (supported/functional): {0}/{1}" + lb, state.tokenLibPtaState.cryptoSupported, state.tokenLibPtaState.cryptoFunctional);
-            sb.AppendFormat ("storage problem: {0}" + lb, state.tokenLibPtaState.storageProblem);
-            sb.AppendFormat ("provisioned: {0}" + lb, state.tokenLibPtaState.applicationProvisioned);
-            sb.AppendFormat ("tokens (total/push capable/keys generated/keys sent): {0}/{1}/{2}/{3}" + lb, state.tokenLibPtaState.tokensTotal, state.tokenLibPtaState.tokensCapable, state.tokenLibPtaState.tokensGenerated, state.tokenLibPtaState.tokensSent);
-            sb.AppendFormat ("signatures waiting: {0}" + lb, state.tokenLibPtaState.signaturesWaiting);
-            sb.AppendFormat ("notifications available (platform/version/api): {0}/{1}/{2}" + lb, state.supportsPush_platform, BoolToStr (state.supportsPush_systemVersion), BoolToStr (state.supportsPush_containsApi));
-            sb.AppendFormat ("notification ID: {0}" + lb, StrToStr (state.tokenLibPtaState.notificationId));
-            sb.AppendFormat ("notification ID sent: {0}" + lb, state.tokenLibPtaState.notificationIdSent);
-            sb.AppendFormat ("notification platform: {0}" + lb, StrToStr (state.tokenLibPtaState.platform));
-            sb.AppendFormat ("notification platform sent: {0}" + lb, state.tokenLibPtaState.platformSent);
-            sb.AppendFormat ("notification platform version: {0}" + lb, StrToStr (state.tokenLibPtaState.platformVersion));
-            sb.AppendFormat ("notification platform version sent: {0}" + lb, state.tokenLibPtaState.platformVersionSent);
-            sb.AppendFormat ("storage migration error: {0}" + lb, GetStrorageMigrationError());
-            sb.AppendFormat ("other messages: {0}" + lb, state.tokenLibPtaState.importantMessages);
+            sb.AppendFormat ("network (connected/login required): {0}/{1}" + lineBreak, BoolToStr (state.tokenLibPtaState.networkConnected), BoolToStr (state.tokenLibPtaState.networkLoginRequired));
+            sb.AppendFormat ("default provisioning (resolve result): {0}" + lineBreak, state.provisioningDefault_resolveResult);
+            sb.AppendFormat ("default provisioning (ping): {0}" + lineBreak, BoolToStr (state.provisioningDefault_canPing));
+            sb.AppendFormat ("current provisioning (known): {0}" + lineBreak, state.provisioningCurrent_known);
+            sb.AppendFormat ("current provisioning (resolve result): {0}" + lineBreak, state.provisioningCurrent_resolveResult);
+            sb.AppendFormat ("current provisioning (ping): {0}" + lineBreak, BoolToStr (state.provisioningCurrent_canPing));
+            sb.AppendFormat ("crypto (supported/functional): {0}/{1}" + lineBreak, state.tokenLibPtaState.cryptoSupported, state.tokenLibPtaState.cryptoFunctional);
+            sb.AppendFormat ("storage problem: {0}" + lineBreak, state.tokenLibPtaState.storageProblem);
+            sb.AppendFormat ("provisioned: {0}" + lineBreak, state.tokenLibPtaState.applicationProvisioned);
+            sb.AppendFormat ("tokens (total/push capable/keys generated/keys sent): {0}/{1}/{2}/{3}" + lineBreak, state.tokenLibPtaState.tokensTotal, state.tokenLibPtaState.tokensCapable, state.tokenLibPtaState.tokensGenerated, state.tokenLibPtaState.tokensSent);
+            sb.AppendFormat ("signatures waiting: {0}" + lineBreak, state.tokenLibPtaState.signaturesWaiting);
+            sb.AppendFormat ("notifications available (platform/version/api): {0}/{1}/{2}" + lineBreak, state.supportsPush_platform, BoolToStr (state.supportsPush_systemVersion), BoolToStr (state.supportsPush_containsApi));
+            sb.AppendFormat ("notification ID: {0}" + lineBreak, StrToStr (state.tokenLibPtaState.notificationId));
+            sb.AppendFormat ("notification ID sent: {0}" + lineBreak, state.tokenLibPtaState.notificationIdSent);
+            sb.AppendFormat ("notification platform: {0}" + lineBreak, StrToStr (state.tokenLibPtaState.platform));
+            sb.AppendFormat ("notification platform sent: {0}" + lineBreak, state.tokenLibPtaState.platformSent);
+            sb.AppendFormat ("notification platform version: {0}" + lineBreak, StrToStr (state.tokenLibPtaState.platformVersion));
+            sb.AppendFormat ("notification platform version sent: {0}" + lineBreak, state.tokenLibPtaState.platformVersionSent);
+            sb.AppendFormat ("storage migration error: {0}" + lineBreak, GetStorageMigrationError());
+            sb.AppendFormat ("other messages: {0}" + lineBreak, state.tokenLibPtaState.importantMessages);
 
             Device.BeginInvokeOnMainThread (() =>
             {

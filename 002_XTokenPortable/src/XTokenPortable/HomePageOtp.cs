@@ -329,11 +329,11 @@ namespace XTokenPortable
                 TokenController.getInstance().showNotification(message, "", -1);
                 return;
             }
-            string message_ = Translation.t("MESSAGE_DELETE_TOKEN");
+            string deleteMessage = Translation.t("MESSAGE_DELETE_TOKEN");
             string title = "";
             string positiveButtonTitle = Translation.t("MENU_REMOVE");
             string negativeButtonTitle = Translation.t("MENU_KEEP");
-            TokenController.getInstance().showPrompt(message_, title, positiveButtonTitle, negativeButtonTitle, (bool result) =>
+            TokenController.getInstance().showPrompt(deleteMessage, title, positiveButtonTitle, negativeButtonTitle, (bool result) =>
             {
                 if (result)
                 {
@@ -383,12 +383,12 @@ namespace XTokenPortable
                     {
                         try
                         {
-                            IPlatformTools _platformTools = PlatformTools.Get();
+                            IPlatformTools tools = PlatformTools.Get();
                             // Spaces used for grouping are removed, so "123 456" is copied as
                             // "123456".
-                            _platformTools.SetTextToClipboard(otpLabel.Text.Replace(" ", String.Empty));
-                            _platformTools.ShowToast(Translation.t("MESSAGE_OTP_COPIED"), false, true);
-                            _platformTools.Vibrate();
+                            tools.SetTextToClipboard(otpLabel.Text.Replace(" ", String.Empty));
+                            tools.ShowToast(Translation.t("MESSAGE_OTP_COPIED"), false, true);
+                            tools.Vibrate();
                         }
                         catch (Exception ex)
                         {

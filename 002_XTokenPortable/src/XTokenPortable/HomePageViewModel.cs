@@ -128,14 +128,14 @@ namespace XTokenPortable
 
                 foreach (var token in TokenList)
                 {
-                    List<Token> sameRealmAndNameTokens;
+                    List<Token> sameNameOrRealmTokens;
                     // A token always matches itself, so only groups above 1 count. Tokens match on
                     // equal name or on equal non-null realm.
-                    if ((sameRealmAndNameTokens = TokenList.Where(o => o.Name == token.Name || (o.Realm != null && token.Realm != null && o.Realm == token.Realm)).ToList()).Count() > 1)
+                    if ((sameNameOrRealmTokens = TokenList.Where(o => o.Name == token.Name || (o.Realm != null && token.Realm != null && o.Realm == token.Realm)).ToList()).Count() > 1)
                     {
                         // there are two tokens of the same name. they will be shown as "Name (User)".
-                        foreach (Token twoOrMoreTokens in sameRealmAndNameTokens)
-                            twoOrMoreTokens.TwoTokensOfDomain = true;
+                        foreach (Token matchingToken in sameNameOrRealmTokens)
+                            matchingToken.TwoTokensOfDomain = true;
                     }
                 }
             }

@@ -48,46 +48,46 @@ namespace XTokenPortable
         /// </summary>
         public void showAbout(string msg)
         {
-            string[] msgArray = msg.Split('\n');
+            string[] lines = msg.Split('\n');
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(msgArray[0].Trim());
+            sb.Append(lines[0].Trim());
 
             // Line break after first line.
             sb.Append("\n");
 
             // Line two: Software version
-            string[] tokens = msgArray[1].Split(' ');
+            string[] words = lines[1].Split(' ');
 
             // The translated VERSION text is used as a format string, with the version word as
             // argument 0.
             string elementText = Translation.t("VERSION");
-            sb.AppendFormat(elementText, tokens[1].Trim());
+            sb.AppendFormat(elementText, words[1].Trim());
 
             // Line break after second line.
             sb.Append("\n");
 
             // Line three: Copyright info
-            tokens = msgArray[2].Split(' ');
+            words = lines[2].Split(' ');
 
 
-            String year = tokens[2].Trim();
-            StringBuilder lastTokens = new StringBuilder();
+            String year = words[2].Trim();
+            StringBuilder restOfLine = new StringBuilder();
             // Words from the fourth onward are rejoined with single spaces and no trailing space,
             // then ended with a newline. For "a b c d e", year is "c" and the rest is "d e\n".
-            for (int i = 3; i < tokens.Length; i++)
+            for (int i = 3; i < words.Length; i++)
             {
-                lastTokens.Append(tokens[i]);
+                restOfLine.Append(words[i]);
 
-                if (i < (tokens.Length - 1))
+                if (i < (words.Length - 1))
                 {
-                    lastTokens.Append(" ");
+                    restOfLine.Append(" ");
                 }
             }
-            lastTokens.Append("\n");
+            restOfLine.Append("\n");
 
             elementText = Translation.t("COPYRIGHT_FIRST");
-            sb.AppendFormat(elementText, year, lastTokens.ToString());
+            sb.AppendFormat(elementText, year, restOfLine.ToString());
 
             // Page navigation is queued to the UI thread because the caller may be on another
             // thread.
@@ -166,11 +166,11 @@ namespace XTokenPortable
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                // This local hides the field and is read from the application's main page. The
-                // menu is skipped quietly when that page or its home page is missing.
-                ALRILIXNavigationPage alrilixNavPage = Xamarin.Forms.Application.Current.MainPage as ALRILIXNavigationPage;
+                // The navigation page is read from the application's main page. The menu is
+                // skipped quietly when that page or its home page is missing.
+                ALRILIXNavigationPage mainNavPage = Xamarin.Forms.Application.Current.MainPage as ALRILIXNavigationPage;
 
-                if (alrilixNavPage == null)
+                if (mainNavPage == null)
                 {
                     // No main page to return to
                     return;
@@ -178,9 +178,9 @@ namespace XTokenPortable
 
                 // Return to root before the home page gets its new token list, so the list is
                 // refreshed beneath the main menu.
-                await alrilixNavPage.GoToRoot(true);
+                await mainNavPage.GoToRoot(true);
 
-                HomePage homePage = alrilixNavPage.GetHomePage();
+                HomePage homePage = mainNavPage.GetHomePage();
 
                 if (homePage == null)
                 {
@@ -191,7 +191,7 @@ namespace XTokenPortable
                 homePage.SetViewModel(new HomePageViewModel(tokens));
                 homePage.Refresh();
 
-                await alrilixNavPage.ShowMainMenu(true);
+                await mainNavPage.ShowMainMenu(true);
 
                 // Store device information with server for push if customer use push notifications.
                 App.StorePushData();
@@ -219,15 +219,15 @@ namespace XTokenPortable
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                ALRILIXNavigationPage alrilixNavPage = Xamarin.Forms.Application.Current.MainPage as ALRILIXNavigationPage;
+                ALRILIXNavigationPage mainNavPage = Xamarin.Forms.Application.Current.MainPage as ALRILIXNavigationPage;
 
-                if (alrilixNavPage == null)
+                if (mainNavPage == null)
                 {
                     // No main page to return to
                     return;
                 }
 
-                HomePage homePage = alrilixNavPage.GetHomePage();
+                HomePage homePage = mainNavPage.GetHomePage();
 
                 if (homePage == null)
                 {
@@ -252,11 +252,11 @@ namespace XTokenPortable
                     currentDialogDismiss.Dismiss();
 
                     ConfirmPtaPage confirmPage = new ConfirmPtaPage(new ConfirmPtaViewModel(), ptaChallenge);
-                    ALRILIXNavigationPage alrilixNavPage = Xamarin.Forms.Application.Current.MainPage as ALRILIXNavigationPage;
+                    ALRILIXNavigationPage mainNavPage = Xamarin.Forms.Application.Current.MainPage as ALRILIXNavigationPage;
 
-                    await alrilixNavPage.GoToRoot(false);
+                    await mainNavPage.GoToRoot(false);
 
-                    await alrilixNavPage.Navigation.PushAsync(confirmPage);
+                    await mainNavPage.Navigation.PushAsync(confirmPage);
                 }
                 else
                 {

@@ -90,10 +90,10 @@ namespace XTokenShared
                 this.Detect404WhenNetworkUnavailable_ForWindowsPhone(response);
 
                 // The body is read on a separate task and waited for here.
-                Task<HTTPResponse> realResponse = Task.Factory.StartNew(() => new HTTPResponse((int)response.StatusCode, response.Content.ReadAsStringAsync().Result));
-                realResponse.Wait();
+                Task<HTTPResponse> readTask = Task.Factory.StartNew(() => new HTTPResponse((int)response.StatusCode, response.Content.ReadAsStringAsync().Result));
+                readTask.Wait();
 
-                return realResponse.Result;
+                return readTask.Result;
             }
             catch (Exception e)
             {
