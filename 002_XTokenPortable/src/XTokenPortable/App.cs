@@ -413,8 +413,7 @@ public class App : Xamarin.Forms.Application
 			  return false;
 			}
 
-		  HTTPResponse byCloud = new HTTPResponse(200, command);
-			TokenController.getInstance().getURLSucceeded(byCloud, null);
+			TokenController.getInstance().getURLSucceeded(new HTTPResponse(200, command), null);
 			return true;
 		}
 

@@ -446,17 +446,13 @@ namespace XTokenPortable
 
         public static void CallOnAppearingIfCurrentPage()
         {
-            var page = GetCurrentPage();
-
-            if (page is CurrentPinPage currentPage)            
+            if (GetCurrentPage() is CurrentPinPage currentPage)
                 currentPage.OnAppearingInternal();
         }
 
         public static void CallOnDisappearingIfCurrentPage()
         {
-            var page = GetCurrentPage();
-
-            if (page is CurrentPinPage currentPage)
+            if (GetCurrentPage() is CurrentPinPage currentPage)
                 currentPage.OnDisappearingInternal();
         }
 

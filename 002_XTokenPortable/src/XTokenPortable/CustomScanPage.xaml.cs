@@ -68,7 +68,6 @@ namespace XTokenPortable
             Device.BeginInvokeOnMainThread(async () =>
             {
                 await this.Navigation.PopAsync();  //this page
-                _ = Application.Current.MainPage;
                 TokenController.getInstance().showNotification(message, title, -1);
                 return;
             });

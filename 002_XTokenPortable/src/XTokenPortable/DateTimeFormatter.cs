@@ -10,9 +10,7 @@ namespace XTokenPortable
         public static string LocalDateTimeFromTimestamp(DateTimeOffset timeStamp)
         {
             // Converts to Unix time, then the platform formats it as a local date.
-            long timestampNew = TimeUtils.ConvertDateTimeToUnixTime(timeStamp);
-
-            return PlatformTools.Get().GetFormattedDateTime(timestampNew);
+            return PlatformTools.Get().GetFormattedDateTime(TimeUtils.ConvertDateTimeToUnixTime(timeStamp));
         }
 
     }

@@ -247,7 +247,7 @@ namespace XTokenPortable
         /// </summary>
         private Image CreateArrowImage()
         {
-            Image arrowImage = new Image
+            return new Image
             {
                 Source = "token_arrow.png",
                 WidthRequest = arrowSize,
@@ -256,8 +256,6 @@ namespace XTokenPortable
                 VerticalOptions = LayoutOptions.Center,
                 Rotation = arrowRotation_closed,
             };
-
-            return arrowImage;
         }
 
         /// <summary>
@@ -305,15 +303,13 @@ namespace XTokenPortable
         {
             // Zero-size filler that takes the free width, pushing the delete button to the far
             // edge.
-            BoxView expander = new BoxView
+            return new BoxView
             {
                 WidthRequest = 0,
                 HeightRequest = 0,
                 Margin = 0,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
             };
-
-            return expander;
         }
 
         /// <summary>
@@ -468,7 +464,7 @@ namespace XTokenPortable
         {
             // Elapsed share of the validity window, e.g. 27 s into a 30 s window gives 0.9. Equal
             // bounds divide by zero.
-            var timeProgress = (double)(DateTime.UtcNow - validityBegin.Value).TotalMilliseconds / (validityEnd.Value - validityBegin.Value).TotalMilliseconds;
+            var timeProgress = (DateTime.UtcNow - validityBegin.Value).TotalMilliseconds / (validityEnd.Value - validityBegin.Value).TotalMilliseconds;
             string progressColor;
 
             // After 90 % of the window has passed, the code and bar use the warning color.

@@ -165,8 +165,7 @@ namespace XTokenPortable
                     {
                         // Clears every remembered location only after the user confirms. Cancel
                         // changes nothing.
-                        IPChecker ipc = new IPChecker(PlatformTools.Get().GetRootPath());
-                        ipc.RemoveAllIpLocations();
+                        new IPChecker(PlatformTools.Get().GetRootPath()).RemoveAllIpLocations();
                     }
                 });
             });
@@ -243,8 +242,7 @@ namespace XTokenPortable
                     // every token does have its own setting for using biometrics
                     if (!model.IsBiometricsAllowed)
                     {
-                        TokenController tc = TokenController.getInstance();
-                        string message = Translation.t("BIOMETRICS_USING_DENIED_TOKENS") + ": " + Environment.NewLine + tc.getNamesOfTokensWithBiometricsDenied();
+                        string message = Translation.t("BIOMETRICS_USING_DENIED_TOKENS") + ": " + Environment.NewLine + TokenController.getInstance().getNamesOfTokensWithBiometricsDenied();
                         TokenController.getInstance().showNotification(message, Translation.t("BIOMETRICS_BIOMETRIC"), -1);
                         SafeToggle(sw, false);
                         return;

@@ -41,11 +41,10 @@ namespace XTokenPortable
                 }
             }
 
-            var src = new HtmlWebViewSource
+            MainWebView.Source = new HtmlWebViewSource
             {
                 Html = html
             };
-            MainWebView.Source = src;
 
             PrepareBackTimeout();
         }
