@@ -88,7 +88,7 @@ public class App : Xamarin.Forms.Application
 
 			if (SecureStorage.getInstance().isLoaded() && SecureStorage.getInstance().getPinRequired())
 			{
-				  com.alrilix.tokencontroller.TokenController.getInstance().doCallback(3);
+				  com.alrilix.tokencontroller.TokenController.getInstance().doCallback(TokenController.CALLBACK_UNLOCK);
 			}
 
 
@@ -219,11 +219,11 @@ public class App : Xamarin.Forms.Application
 			      {
 			        if (e is HTTPException)
 			        {
-			          TokenController.getInstance().showError(Translation.t(NetworkStateUtil.networkLoginNotCompleted() ? "ERROR_NETWORK_LOGIN_NOT_COMPLETED" : "ERROR_NETWORK_PROBLEM"), nameof(completeActivation), 14);
+			          TokenController.getInstance().showError(Translation.t(NetworkStateUtil.networkLoginNotCompleted() ? "ERROR_NETWORK_LOGIN_NOT_COMPLETED" : "ERROR_NETWORK_PROBLEM"), nameof(completeActivation), TokenController.CALLBACK_STARTUP);
 			        }
 			        else
 			        {
-			          TokenController.getInstance().showError(Translation.t("MESSAGE_BAD_LINK"), nameof(completeActivation), 14);
+			          TokenController.getInstance().showError(Translation.t("MESSAGE_BAD_LINK"), nameof(completeActivation), TokenController.CALLBACK_STARTUP);
 			        }
 			      }
 			    }
@@ -483,7 +483,7 @@ public class App : Xamarin.Forms.Application
                 }
                 catch (Exception ex)
                 {
-                  TokenController.getInstance().showError(Translation.t("ERROR_OPENING_ACTIVATING_LINK"), nameof(activate_handleDynamicLinks), 14);
+                  TokenController.getInstance().showError(Translation.t("ERROR_OPENING_ACTIVATING_LINK"), nameof(activate_handleDynamicLinks), TokenController.CALLBACK_STARTUP);
                   Logger.Log("error, Cannot open the default browser, " + ex);
                   return;
                 }
@@ -529,7 +529,7 @@ public class App : Xamarin.Forms.Application
 		{
 		  if (XPortInitialization.storageConversionWasError)
 		  {
-		    TokenController.getInstance().showNotification(Translation.t("TOKEN_MIGRATION_MESSAGE"), Translation.t("TOKEN_MIGRATION_TITLE"), -1);
+		    TokenController.getInstance().showNotification(Translation.t("TOKEN_MIGRATION_MESSAGE"), Translation.t("TOKEN_MIGRATION_TITLE"), TokenController.CALLBACK_NOTHING);
 		    XPortInitialization.storageConversionWasError = false;
 		  }
     }

@@ -81,7 +81,7 @@ namespace XTokenPortable
                         TokenController.getInstance().showNotification(
                             Translation.t("BIOMETRICS_AUTH_FAILED_DETAIL"),
                             Translation.t("BIOMETRICS_AUTH_FAILED"),
-                            -1);
+                            TokenController.CALLBACK_NOTHING);
                         // Gives the notification time to show before the keyboard comes back over
                         // it.
                         await Task.Delay(1500);
@@ -311,7 +311,7 @@ namespace XTokenPortable
                 if (hasError)
                 {
                     SecureStorage.getInstance().SetBiometricsSet(false);
-                    TokenController.getInstance().showNotification(sb.ToString(), title, 4);
+                    TokenController.getInstance().showNotification(sb.ToString(), title, TokenController.CALLBACK_MAIN_MENU);
                     return;
                 }
                 platformTools.ShowDialog(title, sb.ToString(), Translation.t("MENU_ENABLE"), Translation.t("MENU_NO"), (answer) =>

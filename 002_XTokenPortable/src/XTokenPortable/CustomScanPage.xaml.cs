@@ -68,7 +68,7 @@ namespace XTokenPortable
             Device.BeginInvokeOnMainThread(async () =>
             {
                 await this.Navigation.PopAsync();  //this page
-                TokenController.getInstance().showNotification(message, title, -1);
+                TokenController.getInstance().showNotification(message, title, TokenController.CALLBACK_NOTHING);
                 return;
             });
         }

@@ -322,7 +322,7 @@ namespace XTokenPortable
             if (TokenInfo.IsDemoToken((BindingContext as Token).Id))
             {
                 var message = string.Format(Translation.t("MESSAGE_DEMO_TOKEN_CANT_BE_DELETED"));
-                TokenController.getInstance().showNotification(message, "", -1);
+                TokenController.getInstance().showNotification(message, "", TokenController.CALLBACK_NOTHING);
                 return;
             }
             string deleteMessage = Translation.t("MESSAGE_DELETE_TOKEN");

@@ -218,7 +218,7 @@ namespace XTokenPortable
                     TokenController.getInstance().showNotification(
                         Translation.t("IPAPPROVAL_PIN_REQUIRED"),
                         Translation.t("IPAPPROVAL_PIN_REQUIRED_TITLE"),
-                        -1);
+                        TokenController.CALLBACK_NOTHING);
                     SafeToggle(sw, false);
                     return;
                 }
@@ -234,7 +234,7 @@ namespace XTokenPortable
                     if (model.HasErrors())
                     {
                         string errorString = Translation.t("BIOMETRICS_FIX_PROBLEMS") + Environment.NewLine + Environment.NewLine + model.Errors;
-                        TokenController.getInstance().showNotification(errorString, Translation.t("BIOMETRICS_BIOMETRIC"), -1);
+                        TokenController.getInstance().showNotification(errorString, Translation.t("BIOMETRICS_BIOMETRIC"), TokenController.CALLBACK_NOTHING);
                         SafeToggle(sw, false);
                         return;
                     }
@@ -243,7 +243,7 @@ namespace XTokenPortable
                     if (!model.IsBiometricsAllowed)
                     {
                         string message = Translation.t("BIOMETRICS_USING_DENIED_TOKENS") + ": " + Environment.NewLine + TokenController.getInstance().getNamesOfTokensWithBiometricsDenied();
-                        TokenController.getInstance().showNotification(message, Translation.t("BIOMETRICS_BIOMETRIC"), -1);
+                        TokenController.getInstance().showNotification(message, Translation.t("BIOMETRICS_BIOMETRIC"), TokenController.CALLBACK_NOTHING);
                         SafeToggle(sw, false);
                         return;
                     }
@@ -273,7 +273,7 @@ namespace XTokenPortable
                 // set back to the stored value instead of the new one.
                 if (!SecureStorage.getInstance().getPinRequired())
                 {
-                    TokenController.getInstance().showNotification(Translation.t("IPAPPROVAL_PIN_REQUIRED"), Translation.t("IPAPPROVAL_PIN_REQUIRED_TITLE"), -1);
+                    TokenController.getInstance().showNotification(Translation.t("IPAPPROVAL_PIN_REQUIRED"), Translation.t("IPAPPROVAL_PIN_REQUIRED_TITLE"), TokenController.CALLBACK_NOTHING);
                     SafeToggle(sw, model.IsIpApprovalRequired);
                 }
                 else

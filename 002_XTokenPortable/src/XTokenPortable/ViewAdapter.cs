@@ -210,7 +210,7 @@ namespace XTokenPortable
                     string pushWarning = PlatformTools.Get().CheckPushNotificationsAvailableWarning();
 
                     if (!String.IsNullOrEmpty(pushWarning))
-                        showSimpleOkDialog(Translation.t("TITLE_WARNING"), pushWarning, -1);
+                        showSimpleOkDialog(Translation.t("TITLE_WARNING"), pushWarning, TokenController.CALLBACK_NOTHING);
                 }
             });
         }
@@ -275,9 +275,9 @@ namespace XTokenPortable
 
         public void quit()
         {
-            // Next command 15 after OK is the same value used for a deleted token when the app is
-            // set to close after a push.
-            showSimpleOkDialog(Translation.t("ERROR_CANT_CONTINUE"), Translation.t("ERROR_CONTACT_SUPPORT"), 15);
+            // After OK the app closes without a further message, the same command used for a
+            // deleted token when the app is set to close after a push.
+            showSimpleOkDialog(Translation.t("ERROR_CANT_CONTINUE"), Translation.t("ERROR_CONTACT_SUPPORT"), TokenController.CALLBACK_QUIT_WITHOUT_MESSAGE);
         }
 
         public void quitWithoutMessage()
@@ -289,7 +289,7 @@ namespace XTokenPortable
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                // The OTP is hidden before navigating. Callback 3 still runs when the GUI is
+                // The OTP is hidden before navigating. CALLBACK_UNLOCK still runs when the GUI is
                 // invalid and no navigation happened, as long as callUnlock is true.
                 alrilixNavPage.GetHomePage().HideOTP();
 
@@ -300,7 +300,7 @@ namespace XTokenPortable
 
                 if (callUnlock)
                 {
-                    TokenController.getInstance().doCallback(3);
+                    TokenController.getInstance().doCallback(TokenController.CALLBACK_UNLOCK);
                 }
             });
         }
@@ -447,7 +447,7 @@ namespace XTokenPortable
                 }
                 catch (Exception e)
                 {
-                    showError(Translation.t("ERROR_OPENING_URL_LINK"), "openURL", -1);
+                    showError(Translation.t("ERROR_OPENING_URL_LINK"), "openURL", TokenController.CALLBACK_NOTHING);
                     Logger.Log("error, Cannot open the default browser, " + e);
                 }
             });
@@ -559,12 +559,13 @@ namespace XTokenPortable
 
         void showDeletedTokenMessage()
         {
-            // Next command 15 (the value quit uses) when the app closes after a push, 4 otherwise.
+            // After OK the app closes as after quit when it is to close after a push; otherwise the
+            // main menu follows.
             bool closeApp = Xamarin.Forms.Application.Current is App &&
                     App.closeAppAfterPush == true;
 
             showSimpleOkDialog(Translation.t("TITLE_INVALID_TOKEN"), Translation.t("ERROR_TOKEN_NOT_FOUND"),
-                    closeApp == true ? 15 : 4);
+                    closeApp == true ? TokenController.CALLBACK_QUIT_WITHOUT_MESSAGE : TokenController.CALLBACK_MAIN_MENU);
         }
     }
 }
