@@ -344,7 +344,7 @@ public class App : Xamarin.Forms.Application
 				string path = "https://" + activationUriWithoutScheme.Split('/').First() + Theme.getInstance().getString("URL_CONVERSION_URL_PATH")
 					+ activationUriWithoutScheme.Split('/').Last();
 				HTTPResponse response = com.alrilix.port.Platform.getPort().getHTTPClient().doGet(path);
-				if (response.code == 200)
+				if (response.code == HTTPResponse.HTTP_OK)
 				{
 					return response.body.ToString();
 				}
@@ -413,7 +413,7 @@ public class App : Xamarin.Forms.Application
 			  return false;
 			}
 
-			TokenController.getInstance().getURLSucceeded(new HTTPResponse(200, command), null);
+			TokenController.getInstance().getURLSucceeded(new HTTPResponse(HTTPResponse.HTTP_OK, command), null);
 			return true;
 		}
 

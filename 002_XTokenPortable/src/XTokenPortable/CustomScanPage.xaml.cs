@@ -125,7 +125,7 @@ namespace XTokenPortable
             {
                 // The converted command takes the same path as a command downloaded with HTTP
                 // status 200.
-                HTTPResponse response = new HTTPResponse(200, command);
+                HTTPResponse response = new HTTPResponse(HTTPResponse.HTTP_OK, command);
                 TokenController.getInstance().getURLSucceeded(response, null);
             });
             return true;

@@ -121,7 +121,7 @@ namespace XTokenShared
         private void Detect404WhenNetworkUnavailable_ForWindowsPhone(HttpResponseMessage response)
         {
             // A 404 with no headers and an empty body is taken to mean no network and is thrown.
-            if ((int)response.StatusCode == 404)
+            if ((int)response.StatusCode == HTTPResponse.HTTP_NOT_FOUND)
             {
                 if (response.Headers.GetEnumerator().MoveNext() == false)
                 {
