@@ -46,7 +46,7 @@ namespace XTokenPortable
 
             StackLayout leftWrapper = CreateButtonImageWrapper();
             leftWrapper.HorizontalOptions = LayoutOptions.Start;
-            // The left button shows only for left-to-right text and the right button (169) only
+            // The left button shows only for left-to-right text and the right button only
             // for right-to-left, so one button appears on the leading side.
             leftWrapper.SetBinding(IsVisibleProperty, new Binding("Theme.LTR_True"));
             Children.Add(leftWrapper);
