@@ -10,6 +10,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -67,7 +68,8 @@ namespace AndroidHost.Tests
                 Assert.Contains("The QR code does not contain a valid activation link.", phone.Do("scan https://m.token.example.org/p/" + code["code"]));
                 Answer(phone, "OK");
                 Assert.StartsWith("page: CustomScanPage", phone.Do("tap " + phone.Number("<plus_button.png>")));
-                // The link host CustomScanPage accepts, which /etc/hosts maps to 127.0.0.1 (.ci/run adds it).
+                // The link host CustomScanPage accepts, reached through a proxy that tunnels it to 127.0.0.1.
+                HttpClient.DefaultProxy = new LinkHostProxy();
                 var shown = phone.Do("scan " + Server.Url.Replace("127.0.0.1", "m.token.example") + "/p/" + code["code"]);
                 Assert.Contains("page: WaitPage", shown);
                 Assert.Contains("Test TOTP " + code["code"], Answer(phone, "No"));
@@ -225,6 +227,42 @@ namespace AndroidHost.Tests
         {
             var lines = phone.Screen.Split('\n').TakeWhile(l => !l.Trim().Equals(text)).Reverse();
             return int.Parse(Regex.Match(lines.First(l => l.EndsWith("(tap):")), @"\[(\d+)\]").Groups[1].Value);
+        }
+    }
+
+    /// <summary>
+    /// A proxy for the link host m.token.example alone, so that the app's HttpClient reaches the
+    /// server without an /etc/hosts line: a CONNECT forwarder on 127.0.0.1 that answers 200 and then
+    /// copies bytes both ways to the port asked for on 127.0.0.1. TLS still checks the server's name.
+    /// </summary>
+    sealed class LinkHostProxy : IWebProxy
+    {
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+
+        public LinkHostProxy()
+        {
+            listener.Start();
+            Task.Run(async () => { while (true) _ = Tunnel(await listener.AcceptTcpClientAsync()); });
+        }
+
+        public ICredentials Credentials { get; set; }
+        public Uri GetProxy(Uri destination) => new Uri("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+        public bool IsBypassed(Uri host) => host.Host != "m.token.example";
+
+        static async Task Tunnel(TcpClient client)
+        {
+            using (client)
+            using (var server = new TcpClient())
+            {
+                var stream = client.GetStream();
+                // "CONNECT m.token.example:PORT HTTP/1.1", headers, a blank line; the client sends nothing more before the answer.
+                var request = new StreamReader(stream, leaveOpen: true);
+                int port = new Uri("http://" + (await request.ReadLineAsync()).Split(' ')[1]).Port;
+                while (!string.IsNullOrEmpty(await request.ReadLineAsync())) { }
+                await server.ConnectAsync(IPAddress.Loopback, port);
+                await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
+                await Task.WhenAny(stream.CopyToAsync(server.GetStream()), server.GetStream().CopyToAsync(stream));
+            }
         }
     }
 
