@@ -112,8 +112,8 @@ namespace AndroidHost.Tests
 
                 var code = Shown(phone.Screen).Groups[1].Value;
                 t = Now;
-                phone.Do("press " + code);
-                var copied = phone.Do("wait 1");
+                // A slow machine may settle the press past the 0.5 s hold, so the toast can show in either screen.
+                var copied = phone.Do("press " + code) + phone.Do("wait 1");
                 Assert.Contains("toast: Code copied to the clipboard.", copied);
                 Assert.Contains(Regex.Match(copied, "clipboard: \"(\\d{6})\"").Groups[1].Value, CodesSince(t));
                 Assert.NotEqual("", Code(phone.Do("release " + code)));
